@@ -1,0 +1,34 @@
+namespace TOURISTServiceUI;
+
+public class AppHelpers
+{
+    public string Alpha { get; }
+    public string Beta { get; }
+    public string Gamma { get; }
+    public string Delta { get; }
+
+    public AppHelpers()
+    {
+        string userPass = Environment.GetEnvironmentVariable("TP_Licensing", EnvironmentVariableTarget.Machine) ?? string.Empty;
+        string cipher2 = Environment.GetEnvironmentVariable("TP_Licensing2", EnvironmentVariableTarget.Machine) ?? string.Empty;
+        string loader = StringCipher.Decrypt(cipher2, userPass);
+        string[] parts = loader.Substring(1, loader.Length - 1 - 1).Replace("\"", "").Split(',');
+        Alpha = parts[0];
+        Beta = parts[1];
+        Gamma = parts[3];
+        Delta = parts[2];
+    }
+
+    public static string Crypt(string encoder)
+    {
+        string userPass = Environment.GetEnvironmentVariable("TP_Licensing", EnvironmentVariableTarget.Machine) ?? string.Empty;
+        return StringCipher.Encrypt(encoder, userPass);
+    }
+
+    public static string UnCrypt(string encoder)
+    {
+        string userPass = Environment.GetEnvironmentVariable("TP_Licensing", EnvironmentVariableTarget.Machine) ?? string.Empty;
+        _ = StringCipher.Decrypt(encoder, userPass);
+        return StringCipher.Decrypt(encoder, userPass);
+    }
+}

@@ -1,0 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace TOURISTServiceUI.ViewModels;
+
+public abstract class ViewModelBase : ObservableObject
+{
+}

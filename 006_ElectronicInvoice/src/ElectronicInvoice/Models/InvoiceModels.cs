@@ -1,0 +1,10 @@
+namespace ElectronicInvoice.Models;
+
+public enum InvoiceTaxType
+{
+    Standard,
+    TaxExempt,
+    SmallBusiness,
+    ReverseCharge,
+    IntraCommunitySupply
+}
