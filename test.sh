@@ -1,0 +1,7 @@
+#!/usr/bin/env bash
+# Builds every part and runs all tests. Installs and starts what the tests need.
+set -euo pipefail
+cd "$(dirname "$0")"
+
+dotnet build Program.sln -nologo -v q
+dotnet test tests/Tests.csproj --no-build -nologo
