@@ -4,6 +4,10 @@ var rest = args.Skip(1).ToArray();
 
 switch (example)
 {
+    case "sepa":
+        return SepaExample.Run(rest);
+    case "mail":
+        return MailExample.Run(rest);
     default:
         Console.WriteLine("Usage: dotnet run --project examples -- <sepa|mail> [arguments]");
         return 1;
