@@ -4,6 +4,8 @@ var rest = args.Skip(1).ToArray();
 
 switch (example)
 {
+    case "client" when rest.Length == 3:
+        return ClientExample.Run(rest[0], rest[1], rest[2]);
     default:
         Console.WriteLine("Usage: dotnet run --project examples -- <sepa|mail> [arguments]");
         return 1;
