@@ -47,8 +47,8 @@ public sealed class Server : IDisposable
         builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port, l => l.UseHttps(_certificate)));
         _app = builder.Build();
         Map(_app);
-        Trust(true);
         _app.StartAsync().GetAwaiter().GetResult();
+        Trust(true);
         Url = "https://localhost:" + new Uri(_app.Urls.First()).Port + "/";
     }
 
@@ -59,7 +59,9 @@ public sealed class Server : IDisposable
     public void Dispose()
     {
         _app.StopAsync().GetAwaiter().GetResult();
+        _app.DisposeAsync().AsTask().GetAwaiter().GetResult();
         Trust(false);
+        _certificate.Dispose();
     }
 
     void Map(WebApplication app)
@@ -78,17 +80,9 @@ public sealed class Server : IDisposable
 
         app.MapGet("/api/assetInfos/all", (HttpRequest request, int pageSize, int page) => Protected(request, () =>
         {
-            var items = State.Assets.Skip(page * pageSize).Take(pageSize).Select(a => new JsonObject
-            {
-                ["id"] = new JsonObject { ["entityType"] = "ASSET", ["id"] = a.Id },
-                ["name"] = a.Name,
-                ["type"] = a.Type
-            });
-            return Results.Json(new JsonObject
-            {
-                ["data"] = new JsonArray(items.ToArray<JsonNode?>()),
-                ["hasNext"] = (page + 1) * pageSize < State.Assets.Count
-            });
+            var items = State.Assets.Skip(page * pageSize).Take(pageSize)
+                .Select(a => new { id = new { id = a.Id }, name = a.Name, type = a.Type });
+            return Results.Json(new { data = items.ToArray() });
         }));
 
         const string Asset = "/api/plugins/telemetry/ASSET/{id}";
@@ -138,7 +132,7 @@ public sealed class Server : IDisposable
     }
 
     static IResult Error(int status, int errorCode, string message) =>
-        Results.Json(new { status, message, errorCode }, statusCode: status);
+        Results.Json(new { errorCode, message }, statusCode: status);
 
     static IEnumerable<string> Keys(string? keys) => (keys ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries);
 
