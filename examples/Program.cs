@@ -8,7 +8,9 @@ switch (example)
         return SepaExample.Run(rest);
     case "mail":
         return MailExample.Run(rest);
+    case "client" when rest.Length == 3:
+        return ClientExample.Run(rest[0], rest[1], rest[2]);
     default:
-        Console.WriteLine("Usage: dotnet run --project examples -- <sepa|mail> [arguments]");
+        Console.WriteLine("Usage: dotnet run --project examples -- <sepa|mail|client> [arguments]");
         return 1;
 }
