@@ -482,3 +482,171 @@ internal static class PropertyPathResolver
         System.Diagnostics.Trace.TraceWarning("Chart warning in " + context + ": " + ex.GetType().Name + ": " + ex.Message);
     }
 }
+
+namespace Avalonia.Controls.Charts
+{
+    using Avalonia.Controls.Primitives;
+    using Avalonia.Input;
+    using Avalonia.Media;
+
+    /// <summary>
+    /// Base class of all charts: title, tooltips, legend settings, the hit regions of the drawn data points
+    /// and the render diagnostics.
+    /// </summary>
+    public abstract class ChartBase : TemplatedControl, IDisposable
+    {
+        public static readonly StyledProperty<string?> TitleProperty =
+            AvaloniaProperty.Register<ChartBase, string?>(nameof(Title));
+
+        public static readonly StyledProperty<bool> IsTooltipEnabledProperty =
+            AvaloniaProperty.Register<ChartBase, bool>(nameof(IsTooltipEnabled), true);
+
+        public static readonly StyledProperty<bool> ShowLegendProperty =
+            AvaloniaProperty.Register<ChartBase, bool>(nameof(ShowLegend), true);
+
+        public static readonly StyledProperty<LegendPosition> LegendPositionProperty =
+            AvaloniaProperty.Register<ChartBase, LegendPosition>(nameof(LegendPosition), LegendPosition.Bottom);
+
+        public static readonly StyledProperty<LegendAlignment> LegendAlignmentProperty =
+            AvaloniaProperty.Register<ChartBase, LegendAlignment>(nameof(LegendAlignment), LegendAlignment.Center);
+
+        public static readonly StyledProperty<bool> ToggleSeriesVisibilityProperty =
+            AvaloniaProperty.Register<ChartBase, bool>(nameof(ToggleSeriesVisibility), false);
+
+        private readonly ChartTooltip _tooltip;
+
+        static ChartBase()
+        {
+            AffectsRender<ChartBase>(TitleProperty);
+        }
+
+        protected ChartBase()
+        {
+            _tooltip = new ChartTooltip(this);
+        }
+
+        public string? Title
+        {
+            get => GetValue(TitleProperty);
+            set => SetValue(TitleProperty, value);
+        }
+
+        public bool IsTooltipEnabled
+        {
+            get => GetValue(IsTooltipEnabledProperty);
+            set => SetValue(IsTooltipEnabledProperty, value);
+        }
+
+        public bool ShowLegend
+        {
+            get => GetValue(ShowLegendProperty);
+            set => SetValue(ShowLegendProperty, value);
+        }
+
+        public LegendPosition LegendPosition
+        {
+            get => GetValue(LegendPositionProperty);
+            set => SetValue(LegendPositionProperty, value);
+        }
+
+        public LegendAlignment LegendAlignment
+        {
+            get => GetValue(LegendAlignmentProperty);
+            set => SetValue(LegendAlignmentProperty, value);
+        }
+
+        /// <summary>
+        /// Whether a click on a legend entry hides or shows its series.
+        /// </summary>
+        public bool ToggleSeriesVisibility
+        {
+            get => GetValue(ToggleSeriesVisibilityProperty);
+            set => SetValue(ToggleSeriesVisibilityProperty, value);
+        }
+
+        internal FrameMetricsTracker PerformanceMonitor { get; } = new FrameMetricsTracker();
+
+        /// <summary>
+        /// The hit regions of the data points that the last render pass drew.
+        /// </summary>
+        internal List<DataPointHitRegion> HitRegions { get; } = new List<DataPointHitRegion>();
+
+        internal event EventHandler? HoverClearedNotified;
+
+        internal event EventHandler<DataPointClickedEventArgs>? DataPointClickedInternal;
+
+        public override void Render(DrawingContext context)
+        {
+            HitRegions.Clear();
+            using (new RenderPassScope(this, context))
+            {
+                DrawChart(context);
+            }
+        }
+
+        /// <summary>
+        /// Draws the chart; data points that can be hovered are added to <see cref="HitRegions"/>.
+        /// </summary>
+        protected virtual void DrawChart(DrawingContext context)
+        {
+        }
+
+        /// <summary>
+        /// Ends the render pass with the number of data points drawn.
+        /// </summary>
+        internal void FinishRenderDiagnostics(DrawingContext context)
+        {
+            PerformanceMonitor.EndPass(HitRegions.Count);
+        }
+
+        /// <summary>
+        /// Returns the hit region under the given point (the one drawn last wins), or null.
+        /// </summary>
+        internal DataPointHitRegion? HitTestDataPoint(Point point, out int regionIndex)
+        {
+            for (regionIndex = HitRegions.Count - 1; regionIndex >= 0; regionIndex--)
+            {
+                if (HitRegions[regionIndex].Bounds.Contains(point))
+                {
+                    return HitRegions[regionIndex];
+                }
+            }
+            return null;
+        }
+
+        protected override void OnPointerPressed(PointerPressedEventArgs e)
+        {
+            base.OnPointerPressed(e);
+            if (HitTestDataPoint(e.GetPosition(this), out _) is { } region)
+            {
+                DataPointClickedInternal?.Invoke(this, new DataPointClickedEventArgs(region.Selectable as ChartSeries, region.DataPointIndex, region.Value, region.Category));
+            }
+            else
+            {
+                HoverClearedNotified?.Invoke(this, EventArgs.Empty);
+            }
+        }
+
+        protected override AutomationPeer OnCreateAutomationPeer() => new ChartAutomationPeer(this);
+
+        public void Dispose()
+        {
+            _tooltip.Dispose();
+        }
+    }
+
+    public enum LegendPosition
+    {
+        Top,
+        Bottom,
+        Left,
+        Right
+    }
+
+    public enum LegendAlignment
+    {
+        Start,
+        Center,
+        End
+    }
+}

@@ -21,4 +21,28 @@ public partial class CartesianChart
 		AvaloniaProperty.Register<CartesianChart, double>(nameof(TrackballLineStrokeThickness), 1.0);
 
 	internal static readonly IDashStyle LongDashStyle = new ImmutableDashStyle(new AvaloniaList<double>(6.0, 3.0), 0.0);
+
+	public TrackballMode TrackballMode
+	{
+		get => GetValue(TrackballModeProperty);
+		set => SetValue(TrackballModeProperty, value);
+	}
+
+	public TrackballDisplayMode TrackballDisplayMode
+	{
+		get => GetValue(TrackballDisplayModeProperty);
+		set => SetValue(TrackballDisplayModeProperty, value);
+	}
+
+	public IBrush? TrackballLineStroke
+	{
+		get => GetValue(TrackballLineStrokeProperty);
+		set => SetValue(TrackballLineStrokeProperty, value);
+	}
+
+	public double TrackballLineStrokeThickness
+	{
+		get => GetValue(TrackballLineStrokeThicknessProperty);
+		set => SetValue(TrackballLineStrokeThicknessProperty, value);
+	}
 }

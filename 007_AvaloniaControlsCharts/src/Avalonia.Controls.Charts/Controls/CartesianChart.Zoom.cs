@@ -27,4 +27,45 @@ public partial class CartesianChart
 	public static readonly Avalonia.DirectProperty<CartesianChart, bool> CanGoBackZoomProperty =
 		AvaloniaProperty.RegisterDirect<CartesianChart, bool>(nameof(CanGoBackZoom),
 			o => o.CanGoBackZoom);
+
+	public bool IsZoomEnabled
+	{
+		get => GetValue(IsZoomEnabledProperty);
+		set => SetValue(IsZoomEnabledProperty, value);
+	}
+
+	public bool IsPanEnabled
+	{
+		get => GetValue(IsPanEnabledProperty);
+		set => SetValue(IsPanEnabledProperty, value);
+	}
+
+	public ZoomMode ZoomMode
+	{
+		get => GetValue(ZoomModeProperty);
+		set => SetValue(ZoomModeProperty, value);
+	}
+
+	public double ZoomSensitivity
+	{
+		get => GetValue(ZoomSensitivityProperty);
+		set => SetValue(ZoomSensitivityProperty, value);
+	}
+
+	public bool ShowRangeSelector
+	{
+		get => GetValue(ShowRangeSelectorProperty);
+		set => SetValue(ShowRangeSelectorProperty, value);
+	}
+
+	private bool _canGoBackZoom;
+
+	/// <summary>
+	/// Whether there is a zoom or pan step to go back to.
+	/// </summary>
+	public bool CanGoBackZoom
+	{
+		get => _canGoBackZoom;
+		private set => SetAndRaise(CanGoBackZoomProperty, ref _canGoBackZoom, value);
+	}
 }

@@ -8,6 +8,7 @@ using Avalonia.Media.Immutable;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Runtime.CompilerServices;
 
 namespace Avalonia.Controls.Charts;
@@ -103,4 +104,84 @@ public partial class CartesianChart : AxisGridPlotAreaChartBase
 	];
 
 	private static readonly ConditionalWeakTable<object, List<WeakReference<CartesianChart>>> s_seriesOwners = new();
+
+	public IEnumerable<CartesianSeries> SeriesSource
+	{
+		get => GetValue(SeriesSourceProperty);
+		set => SetValue(SeriesSourceProperty, value);
+	}
+
+	public CrosshairMode CrosshairMode
+	{
+		get => GetValue(CrosshairModeProperty);
+		set => SetValue(CrosshairModeProperty, value);
+	}
+
+	public IBrush? CrosshairStroke
+	{
+		get => GetValue(CrosshairStrokeProperty);
+		set => SetValue(CrosshairStrokeProperty, value);
+	}
+
+	public double CrosshairStrokeThickness
+	{
+		get => GetValue(CrosshairStrokeThicknessProperty);
+		set => SetValue(CrosshairStrokeThicknessProperty, value);
+	}
+
+	public bool ShowCrosshairLabels
+	{
+		get => GetValue(ShowCrosshairLabelsProperty);
+		set => SetValue(ShowCrosshairLabelsProperty, value);
+	}
+
+	public IBrush? CrosshairLabelBackground
+	{
+		get => GetValue(CrosshairLabelBackgroundProperty);
+		set => SetValue(CrosshairLabelBackgroundProperty, value);
+	}
+
+	public IBrush? CrosshairLabelForeground
+	{
+		get => GetValue(CrosshairLabelForegroundProperty);
+		set => SetValue(CrosshairLabelForegroundProperty, value);
+	}
+
+	public double CrosshairLabelFontSize
+	{
+		get => GetValue(CrosshairLabelFontSizeProperty);
+		set => SetValue(CrosshairLabelFontSizeProperty, value);
+	}
+
+	public DashStyle? CrosshairDashStyle
+	{
+		get => GetValue(CrosshairDashStyleProperty);
+		set => SetValue(CrosshairDashStyleProperty, value);
+	}
+
+	/// <summary>
+	/// Redraws the chart when another series collection is set.
+	/// </summary>
+	private void OnSeriesSourceChanged(AvaloniaPropertyChangedEventArgs e)
+	{
+		InvalidateVisual();
+	}
+
+	/// <summary>
+	/// Formats an axis value as text; numbers get the decimals that the step between ticks needs
+	/// (all of their digits when the step is unknown).
+	/// </summary>
+	internal string? FormatAxisValue(object? value, double step)
+	{
+		if (value is not (double or float or decimal))
+		{
+			return value is IFormattable formattable ? formattable.ToString(null, CultureInfo.CurrentCulture) : value?.ToString();
+		}
+		if (!double.IsFinite(step) || step <= 0)
+		{
+			return ((IFormattable)value).ToString("G", CultureInfo.CurrentCulture);
+		}
+		var decimals = Math.Clamp((int)Math.Ceiling(-Math.Log10(step) - 1e-9), 0, s_xStringFormatDecimals.Length - 1);
+		return ((IFormattable)value).ToString(s_xStringFormatDecimals[decimals], CultureInfo.CurrentCulture);
+	}
 }
