@@ -488,12 +488,13 @@ namespace Avalonia.Controls.Charts
     using Avalonia.Controls.Primitives;
     using Avalonia.Input;
     using Avalonia.Media;
+    using Avalonia.Rendering;
 
     /// <summary>
     /// Base class of all charts: title, tooltips, legend settings, the hit regions of the drawn data points
     /// and the render diagnostics.
     /// </summary>
-    public abstract class ChartBase : TemplatedControl, IDisposable
+    public abstract class ChartBase : TemplatedControl, ICustomHitTest, IDisposable
     {
         public static readonly StyledProperty<string?> TitleProperty =
             AvaloniaProperty.Register<ChartBase, string?>(nameof(Title));
@@ -613,6 +614,11 @@ namespace Avalonia.Controls.Charts
             }
             return null;
         }
+
+        /// <summary>
+        /// The whole chart takes the pointer, not only what it drew, so that hover and clicks reach it everywhere.
+        /// </summary>
+        public bool HitTest(Point point) => new Rect(Bounds.Size).Contains(point);
 
         protected override void OnPointerPressed(PointerPressedEventArgs e)
         {
