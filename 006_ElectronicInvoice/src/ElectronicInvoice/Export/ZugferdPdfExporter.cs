@@ -142,7 +142,7 @@ public static partial class ZugferdPdfExporter
         {
             var line = i.Lines[index];
             var description = line.Description; if (line.DiscountNet > 0) description += "\n" + (string.IsNullOrWhiteSpace(line.DiscountDescription) ? "Rabatt" : line.DiscountDescription) + ": -" + Money(line.DiscountNet);
-            layout.Row(new[] { (line.Position > 0 ? line.Position : index + 1).ToString(De), description, Number(line.Quantity) + "\n" + line.Unit + " (" + line.UnitCode + ")", Number(line.UnitNetPrice) + " " + i.CurrencyCode, Number(i.TaxType == VatTaxType.Category ? line.VatRate : 0) + " %", Money(line.NetAmount) }, columns, 9, false, null, null, 2, true, Header);
+            layout.Row(new[] { (line.Position > 0 ? line.Position : index + 1).ToString(De), description, Number(line.Quantity) + "\n" + line.Unit + " (" + line.UnitCode + ")", Number(line.UnitNetPrice) + " " + i.CurrencyCode, Number(i.TaxType == InvoiceTaxType.Standard ? line.VatRate : 0) + " %", Money(line.NetAmount) }, columns, 9, false, null, null, 2, true, Header);
         }
         layout.Space(15);
         var totals = new List<(string[] Cells, bool Emphasis)>();
