@@ -2,6 +2,7 @@
 # Builds every part and runs all tests. Installs and starts what the tests need.
 set -euo pipefail
 cd "$(dirname "$0")"
+apt-get update -qq && apt-get -o DPkg::Lock::Timeout=600 install -y -qq poppler-utils >/dev/null
 
 dotnet build Program.sln -nologo -v q
 dotnet test tests/Tests.csproj --no-build -nologo
