@@ -10,7 +10,9 @@ switch (example)
         return MailExample.Run(rest);
     case "client" when rest.Length == 3:
         return ClientExample.Run(rest[0], rest[1], rest[2]);
+    case "invoice":
+        return InvoiceExample.Run(rest);
     default:
-        Console.WriteLine("Usage: dotnet run --project examples -- <sepa|mail|client> [arguments]");
+        Console.WriteLine("Usage: dotnet run --project examples -- <sepa|mail|client|invoice> [arguments]");
         return 1;
 }
