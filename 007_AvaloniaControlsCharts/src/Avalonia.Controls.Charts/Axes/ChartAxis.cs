@@ -209,6 +209,43 @@ public abstract class ChartAxis : TemplatedControl
 
     #endregion
 
+    #region Properties
+
+    public string? Title { get => GetValue(TitleProperty); set => SetValue(TitleProperty, value); }
+    public string? LabelFormat { get => GetValue(LabelFormatProperty); set => SetValue(LabelFormatProperty, value); }
+    public string? AxisKey { get => GetValue(AxisKeyProperty); set => SetValue(AxisKeyProperty, value); }
+    public ChartAxisPosition Position { get => GetValue(PositionProperty); set => SetValue(PositionProperty, value); }
+    public bool ShowGridLines { get => GetValue(ShowGridLinesProperty); set => SetValue(ShowGridLinesProperty, value); }
+    public IBrush? GridLineBrush { get => GetValue(GridLineBrushProperty); set => SetValue(GridLineBrushProperty, value); }
+    public double GridLineStrokeThickness { get => GetValue(GridLineStrokeThicknessProperty); set => SetValue(GridLineStrokeThicknessProperty, value); }
+    public DashStyle? GridLineDashStyle { get => GetValue(GridLineDashStyleProperty); set => SetValue(GridLineDashStyleProperty, value); }
+    public PenLineCap GridLineCap { get => GetValue(GridLineCapProperty); set => SetValue(GridLineCapProperty, value); }
+    public PenLineJoin GridLineJoin { get => GetValue(GridLineJoinProperty); set => SetValue(GridLineJoinProperty, value); }
+    public bool ShowMinorGridLines { get => GetValue(ShowMinorGridLinesProperty); set => SetValue(ShowMinorGridLinesProperty, value); }
+    public IBrush? MinorGridLineBrush { get => GetValue(MinorGridLineBrushProperty); set => SetValue(MinorGridLineBrushProperty, value); }
+    public double MinorGridLineStrokeThickness { get => GetValue(MinorGridLineStrokeThicknessProperty); set => SetValue(MinorGridLineStrokeThicknessProperty, value); }
+    public DashStyle? MinorGridLineDashStyle { get => GetValue(MinorGridLineDashStyleProperty); set => SetValue(MinorGridLineDashStyleProperty, value); }
+    public PenLineCap MinorGridLineCap { get => GetValue(MinorGridLineCapProperty); set => SetValue(MinorGridLineCapProperty, value); }
+    public PenLineJoin MinorGridLineJoin { get => GetValue(MinorGridLineJoinProperty); set => SetValue(MinorGridLineJoinProperty, value); }
+    public int MinorTickCount { get => GetValue(MinorTickCountProperty); set => SetValue(MinorTickCountProperty, value); }
+    public LabelFitMode LabelFitMode { get => GetValue(LabelFitModeProperty); set => SetValue(LabelFitModeProperty, value); }
+    public double LabelRotation { get => GetValue(LabelRotationProperty); set => SetValue(LabelRotationProperty, value); }
+    public double LabelFontSize { get => GetValue(LabelFontSizeProperty); set => SetValue(LabelFontSizeProperty, value); }
+    public IBrush? LabelForeground { get => GetValue(LabelForegroundProperty); set => SetValue(LabelForegroundProperty, value); }
+    public double TitleFontSize { get => GetValue(TitleFontSizeProperty); set => SetValue(TitleFontSizeProperty, value); }
+    public IBrush? TitleForeground { get => GetValue(TitleForegroundProperty); set => SetValue(TitleForegroundProperty, value); }
+    public bool ShowAxisLine { get => GetValue(ShowAxisLineProperty); set => SetValue(ShowAxisLineProperty, value); }
+    public IBrush? AxisLineStroke { get => GetValue(AxisLineStrokeProperty); set => SetValue(AxisLineStrokeProperty, value); }
+    public double AxisLineStrokeThickness { get => GetValue(AxisLineStrokeThicknessProperty); set => SetValue(AxisLineStrokeThicknessProperty, value); }
+    public DashStyle? AxisLineDashStyle { get => GetValue(AxisLineDashStyleProperty); set => SetValue(AxisLineDashStyleProperty, value); }
+    public bool ShowTickLines { get => GetValue(ShowTickLinesProperty); set => SetValue(ShowTickLinesProperty, value); }
+    public double TickLineLength { get => GetValue(TickLineLengthProperty); set => SetValue(TickLineLengthProperty, value); }
+    public IBrush? TickLineStroke { get => GetValue(TickLineStrokeProperty); set => SetValue(TickLineStrokeProperty, value); }
+    public double TickLineStrokeThickness { get => GetValue(TickLineStrokeThicknessProperty); set => SetValue(TickLineStrokeThicknessProperty, value); }
+    public bool ShowLabels { get => GetValue(ShowLabelsProperty); set => SetValue(ShowLabelsProperty, value); }
+
+    #endregion
+
     #region PropertyMapping
 
     private static readonly HashSet<AvaloniaProperty> s_propertyMappings = new()

@@ -8,6 +8,7 @@ using Avalonia.Media.Immutable;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Globalization;
 using System.Runtime.CompilerServices;
 
@@ -160,11 +161,54 @@ public partial class CartesianChart : AxisGridPlotAreaChartBase
 	}
 
 	/// <summary>
-	/// Redraws the chart when another series collection is set.
+	/// Redraws the chart when another series collection is set, and follows that collection's changes.
 	/// </summary>
 	private void OnSeriesSourceChanged(AvaloniaPropertyChangedEventArgs e)
 	{
+		if (e.OldValue is INotifyCollectionChanged oldSeries)
+		{
+			oldSeries.CollectionChanged -= OnSeriesCollectionChanged;
+		}
+		if (e.NewValue is INotifyCollectionChanged newSeries)
+		{
+			newSeries.CollectionChanged += OnSeriesCollectionChanged;
+		}
+		OnSeriesCollectionChanged(null, null);
+	}
+
+	/// <summary>
+	/// Registers the chart as an owner of each of its series and redraws it.
+	/// </summary>
+	private void OnSeriesCollectionChanged(object? sender, NotifyCollectionChangedEventArgs? e)
+	{
+		foreach (var series in SeriesSource ?? Enumerable.Empty<CartesianSeries>())
+		{
+			var owners = s_seriesOwners.GetOrCreateValue(series);
+			if (!owners.Exists(owner => owner.TryGetTarget(out var chart) && chart == this))
+			{
+				owners.Add(new WeakReference<CartesianChart>(this));
+			}
+		}
 		InvalidateVisual();
+	}
+
+	/// <summary>
+	/// Redraws every chart that shows <paramref name="series"/>.
+	/// </summary>
+	internal static void InvalidateSeriesOwners(CartesianSeries series)
+	{
+		if (!s_seriesOwners.TryGetValue(series, out var owners))
+		{
+			return;
+		}
+		owners.RemoveAll(owner => !owner.TryGetTarget(out _));
+		foreach (var owner in owners)
+		{
+			if (owner.TryGetTarget(out var chart) && chart.SeriesSource?.Contains(series) == true)
+			{
+				chart.InvalidateVisual();
+			}
+		}
 	}
 
 	/// <summary>

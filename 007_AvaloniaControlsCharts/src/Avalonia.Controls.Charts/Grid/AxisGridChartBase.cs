@@ -17,4 +17,10 @@ public abstract class AxisGridChartBase : GridLineChartBase
     {
         AffectsRender<AxisGridChartBase>(AxisBrushProperty);
     }
+
+    public IBrush? AxisBrush
+    {
+        get => GetValue(AxisBrushProperty);
+        set => SetValue(AxisBrushProperty, value);
+    }
 }

@@ -17,4 +17,10 @@ public abstract class AxisGridPlotAreaChartBase : AxisGridChartBase
     {
         AffectsRender<AxisGridPlotAreaChartBase>(PlotAreaBackgroundProperty);
     }
+
+    public IBrush? PlotAreaBackground
+    {
+        get => GetValue(PlotAreaBackgroundProperty);
+        set => SetValue(PlotAreaBackgroundProperty, value);
+    }
 }

@@ -17,4 +17,10 @@ public abstract class GridLineChartBase : ChartBase
     {
         AffectsRender<GridLineChartBase>(GridLineBrushProperty);
     }
+
+    public IBrush? GridLineBrush
+    {
+        get => GetValue(GridLineBrushProperty);
+        set => SetValue(GridLineBrushProperty, value);
+    }
 }
