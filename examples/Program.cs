@@ -4,6 +4,8 @@ var rest = args.Skip(1).ToArray();
 
 switch (example)
 {
+    case "chart":
+        return ChartExample.Run(rest);
     default:
         Console.WriteLine("Usage: dotnet run --project examples -- <sepa|mail> [arguments]");
         return 1;

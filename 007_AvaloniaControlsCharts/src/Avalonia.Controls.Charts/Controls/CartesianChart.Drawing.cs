@@ -69,6 +69,8 @@ public partial class CartesianChart
 	/// </summary>
 	protected override void DrawChart(DrawingContext context)
 	{
+		// A filled background makes the whole chart take the pointer, not only what is drawn.
+		context.DrawRectangle(Background ?? Brushes.Transparent, null, new Rect(Bounds.Size));
 		ReadSeries();
 		_fullView = GetFullView();
 		var view = CurrentView;
@@ -254,7 +256,7 @@ public partial class CartesianChart
 	private AxisLayout LayoutAxis(ChartAxis axis, ChartAxisPosition side, AxisRange range, double length)
 	{
 		var horizontal = side is ChartAxisPosition.Top or ChartAxisPosition.Bottom;
-		var step = NumericAxis.GetTickStep(range.Size, Math.Max(2, (int)(length / (horizontal ? 70 : 40))));
+		var step = NumericAxis.GetTickStep(range.Size, Math.Max(2, (int)(length / (horizontal ? 60 : 40))));
 		var categories = horizontal && _categorical;
 		if (categories)
 		{

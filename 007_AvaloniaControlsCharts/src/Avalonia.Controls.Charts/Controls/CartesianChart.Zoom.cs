@@ -194,8 +194,12 @@ public partial class CartesianChart
 	protected override void OnPointerExited(PointerEventArgs e)
 	{
 		base.OnPointerExited(e);
-		_pointer = null;
-		InvalidateVisual();
+		// Opening or closing the tooltip raises this event too while the pointer stays on the chart.
+		if (!new Rect(Bounds.Size).Contains(e.GetPosition(this)))
+		{
+			_pointer = null;
+			InvalidateVisual();
+		}
 	}
 
 	/// <summary>
