@@ -69,8 +69,6 @@ public partial class CartesianChart
 	/// </summary>
 	protected override void DrawChart(DrawingContext context)
 	{
-		// A filled background makes the whole chart take the pointer, not only what is drawn.
-		context.DrawRectangle(Background ?? Brushes.Transparent, null, new Rect(Bounds.Size));
 		ReadSeries();
 		_fullView = GetFullView();
 		var view = CurrentView;
