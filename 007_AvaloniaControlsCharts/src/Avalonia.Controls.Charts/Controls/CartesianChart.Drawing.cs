@@ -1,7 +1,5 @@
-using System.Collections;
 using System.Globalization;
 using Avalonia.Controls.Charts.Rendering.Cartesian;
-using Avalonia.Input;
 using Avalonia.Media;
 
 namespace Avalonia.Controls.Charts;
