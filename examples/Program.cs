@@ -12,7 +12,9 @@ switch (example)
         return ClientExample.Run(rest[0], rest[1], rest[2]);
     case "invoice":
         return InvoiceExample.Run(rest);
+    case "chart":
+        return ChartExample.Run(rest);
     default:
-        Console.WriteLine("Usage: dotnet run --project examples -- <sepa|mail|client|invoice> [arguments]");
+        Console.WriteLine("Usage: dotnet run --project examples -- <sepa|mail|client|invoice|chart> [arguments]");
         return 1;
 }
