@@ -9,8 +9,8 @@ public class AppHelpers
 
     public AppHelpers()
     {
-        string userPass = Environment.GetEnvironmentVariable("TP_Licensing", EnvironmentVariableTarget.Machine) ?? string.Empty;
-        string cipher2 = Environment.GetEnvironmentVariable("TP_Licensing2", EnvironmentVariableTarget.Machine) ?? string.Empty;
+        string userPass = Environment.GetEnvironmentVariable("TP_Licensing", EnvironmentVariableTarget.Machine) ?? Environment.GetEnvironmentVariable("TP_Licensing") ?? string.Empty;
+        string cipher2 = Environment.GetEnvironmentVariable("TP_Licensing2", EnvironmentVariableTarget.Machine) ?? Environment.GetEnvironmentVariable("TP_Licensing2") ?? string.Empty;
         string loader = StringCipher.Decrypt(cipher2, userPass);
         string[] parts = loader.Substring(1, loader.Length - 1 - 1).Replace("\"", "").Split(',');
         Alpha = parts[0];
@@ -21,13 +21,13 @@ public class AppHelpers
 
     public static string Crypt(string encoder)
     {
-        string userPass = Environment.GetEnvironmentVariable("TP_Licensing", EnvironmentVariableTarget.Machine) ?? string.Empty;
+        string userPass = Environment.GetEnvironmentVariable("TP_Licensing", EnvironmentVariableTarget.Machine) ?? Environment.GetEnvironmentVariable("TP_Licensing") ?? string.Empty;
         return StringCipher.Encrypt(encoder, userPass);
     }
 
     public static string UnCrypt(string encoder)
     {
-        string userPass = Environment.GetEnvironmentVariable("TP_Licensing", EnvironmentVariableTarget.Machine) ?? string.Empty;
+        string userPass = Environment.GetEnvironmentVariable("TP_Licensing", EnvironmentVariableTarget.Machine) ?? Environment.GetEnvironmentVariable("TP_Licensing") ?? string.Empty;
         _ = StringCipher.Decrypt(encoder, userPass);
         return StringCipher.Decrypt(encoder, userPass);
     }

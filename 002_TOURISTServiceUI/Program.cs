@@ -5,7 +5,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using TOURISTServiceShared;
-using TOURISTServiceUI.Converter;
+using Serilog;
 using TOURISTServiceUI.Services;
 
 namespace TOURISTServiceUI;

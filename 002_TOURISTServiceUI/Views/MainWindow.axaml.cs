@@ -18,7 +18,7 @@ using TOURISTServiceShared;
 
 namespace TOURISTServiceUI.Views;
 
-public class MainWindow : Window
+public partial class MainWindow : Window
 {
     private bool _isClosingConfirmed;
     private readonly WindowNotificationManager? _notifier;

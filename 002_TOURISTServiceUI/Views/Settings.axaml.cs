@@ -16,7 +16,7 @@ using TOURISTServiceUI.ViewModels;
 
 namespace TOURISTServiceUI.Views;
 
-public class Settings : Window
+public partial class Settings : Window
 {
     public Settings()
     {
