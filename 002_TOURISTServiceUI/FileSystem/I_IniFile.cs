@@ -247,10 +247,9 @@ namespace TOURISTServiceUI.FileSystem {
                 return value;
             }
 
-            return value.Replace("\\n", "\n")
-                       .Replace("\\r", "\r")
-                       .Replace("\\;", ";")
-                       .Replace("\\\\", "\\");
+            // In einem Durchgang, damit "\\n" (Backslash vor n) nicht als Zeilenumbruch gelesen wird
+            return System.Text.RegularExpressions.Regex.Replace(value, @"\\([\\;nr])",
+                m => m.Groups[1].Value switch { "n" => "\n", "r" => "\r", var c => c });
         }
 
     }
