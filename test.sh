@@ -4,4 +4,5 @@ set -euo pipefail
 cd "$(dirname "$0")"
 
 dotnet build Program.sln -nologo -v q
+source tests/TouristService/servers.sh  # MariaDB and Samba for the 002 tests, stopped on exit
 dotnet test tests/Tests.csproj --no-build -nologo

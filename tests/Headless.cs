@@ -9,6 +9,8 @@ public sealed class TestApp : Application
 {
     public override void Initialize() => Styles.Add(new FluentTheme());
 
+    public TestApp() => Resources["Kanit"] = new Avalonia.Media.FontFamily("avares://TOURISTServiceUI/Assets/Fonts#Kanit"); // App.axaml of 002
+
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<TestApp>()
         .UseSkia()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
