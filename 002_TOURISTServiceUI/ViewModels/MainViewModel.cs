@@ -112,7 +112,7 @@ public class MainViewModel : ViewModelBase
 
     private ObservableCollection<BackUpFileInformation> _items;
     private bool _isStartBackupEnabled = true;
-    private bool IsStartRestoreEnabled { get; } = true;
+    private bool IsStartRestoreEnabled => IsStartBackupEnabled;
 
     private bool IsStartBackupEnabled
     {
@@ -125,6 +125,7 @@ public class MainViewModel : ViewModelBase
                 OnPropertyChanged(nameof(IsStartBackupEnabled));
                 (StartBackupCommand as RelayCommand)?.RaiseCanExecuteChanged();
                 (CheckHealth as RelayCommand)?.RaiseCanExecuteChanged();
+                (StartRestoreCommand as RelayCommand)?.RaiseCanExecuteChanged();
             }
         }
     }
