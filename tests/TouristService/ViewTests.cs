@@ -54,7 +54,7 @@ public class ViewTests
     [Fact]
     public void Closing_asks_first_Nein_keeps_the_window_Ja_closes_it()
     {
-        TouristEnv.Ini();
+        TouristEnv.Ini(("EES/PORT", "2")); // the window's own connection check then finds no server
         Headless.Run(() =>
         {
             var window = new MainWindow { DataContext = new MainViewModel() };
