@@ -53,12 +53,7 @@ public partial class Settings : Window
     {
         if (sender is TextBox tb && DataContext is SettingsModel vm)
         {
-            if (string.IsNullOrEmpty(tb.Text))
-            {
-                return;
-            }
-
-            AppServices.Ini?.Write("Backup", "Laufwerk2", tb.Text);
+            AppServices.Ini?.Write("Backup", "Laufwerk2", tb.Text ?? "");
             AppServices.Ini?.Save();
         }
     }
@@ -67,12 +62,7 @@ public partial class Settings : Window
     {
         if (sender is TextBox tb && DataContext is SettingsModel vm)
         {
-            if (string.IsNullOrEmpty(tb.Text))
-            {
-                return;
-            }
-
-            AppServices.Ini?.Write("Backup", "Laufwerk3", tb.Text);
+            AppServices.Ini?.Write("Backup", "Laufwerk3", tb.Text ?? "");
             AppServices.Ini?.Save();
         }
     }

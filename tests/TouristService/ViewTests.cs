@@ -75,7 +75,7 @@ public class ViewTests
     public void Settings_loads_the_ini_converts_UHRZEIT_and_writes_each_field()
     {
         TouristEnv.Ini(("Backup/UHRZEIT", "2300"), ("Backup/UNC_Password", AppHelpers.Crypt("geheim")), ("Backup/USE_UNC", true),
-            ("Backup/Laufwerk2", "/mnt/zwei"), ("Backup/UNC_Server", "nas"), ("Backup/ANZAHL", 7));
+            ("Backup/Laufwerk2", "/mnt/zwei"), ("Backup/Laufwerk3", "/mnt/drei"), ("Backup/UNC_Server", "nas"), ("Backup/ANZAHL", 7));
         Headless.Run(() =>
         {
             var dialog = new Settings();
@@ -92,12 +92,14 @@ public class ViewTests
             dialog.FindControl<CheckBox>("UseUnc")!.IsChecked = false;
             dialog.FindControl<TimePicker>("BackupTime")!.SelectedTime = new TimeSpan(4, 30, 0);
             vm.DeleteFolder2Command.Execute(null);
+            vm.DeleteFolder3Command.Execute(null);
             Dispatcher.UIThread.RunJobs();
             Assert.Equal("", dialog.FindControl<TextBox>("Path2")!.Text);
 
             var saved = TouristEnv.Saved();
             Assert.Equal(("127.0.0.1", "backup", "12", "True", "False", "04:30"), (saved.Read("Backup", "UNC_Server"), saved.Read("Backup", "UNC_ShareName"),
                 saved.Read("Backup", "ANZAHL"), saved.Read("Backup", "AdditionalBackups"), saved.Read("Backup", "USE_UNC"), saved.Read("Backup", "BackupTime")));
+            Assert.Equal(("", ""), (saved.Read("Backup", "Laufwerk2"), saved.Read("Backup", "Laufwerk3")));
             Assert.NotEqual("neu", saved.Read("Backup", "UNC_Password"));
             Assert.Equal("neu", AppHelpers.UnCrypt(saved.Read("Backup", "UNC_Password")));
             dialog.Close();
