@@ -15,7 +15,8 @@ public static class TouristEnv
 {
     public const string Passphrase = "tourist-test-passphrase";
 
-    static TouristEnv()
+    [System.Runtime.CompilerServices.ModuleInitializer] // before any test, also one run alone
+    internal static void SetPasswords()
     {
         Environment.SetEnvironmentVariable("TP_Licensing", Passphrase);
         Environment.SetEnvironmentVariable("TP_Licensing2", StringCipher.Encrypt(
