@@ -21,7 +21,7 @@ static class SepaExample
         var debits = new[]
         {
             new DirectDebitTransactionInput { Amount = 25.00m, DebtorName = "Erika Mustermann", DebtorIban = "DE02120300000000202051", MandateReference = "MANDAT-001", Usage = "Mitgliedsbeitrag" },
-            new DirectDebitTransactionInput { Amount = 12.50m, DebtorName = "Max Huber", DebtorIban = "AT611904300234573201", DebtorBic = "BKAUATWW", MandateReference = "MANDAT-002", SequenceType = "RCUR", CollectionDate = DateTime.Today.AddDays(10) }
+            new DirectDebitTransactionInput { Amount = 12.50m, DebtorName = "Max Huber", DebtorIban = "AT611904300234573201", DebtorBic = "BKAUATWW", MandateReference = "MANDAT-002", SequenceType = "RCUR", CollectionDate = DateTime.Today.AddDays(10), MandateSignatureDate = new DateTime(2025, 3, 1) }
         };
 
         var files = SepaDirectDebitGenerator.GenerateSepaFilesByCollectionDate(creditor, debits, Path.GetFullPath(args[0]));

@@ -30,12 +30,19 @@ public class SepaTests
     public void GenerateSepaDirectDebit_OneDebtor()
     {
         var xml = SepaDirectDebitGenerator.GenerateSepaDirectDebit(
-            Creditor(), "Max Muster", "AT611904300234573201", "BKAUATWW", 12.50m, "M-1", "Beitrag 2026");
+            Creditor(), "Max Muster", "AT611904300234573201", "BKAUATWW", 12.50m, "M-1", "Beitrag 2026", "RCUR", mandateSignatureDate: new DateTime(2024, 5, 17));
         var document = XDocument.Parse(xml);
 
         Assert.Equal(Pain + "Document", document.Root!.Name);
         Assert.Equal("1", document.Descendants(Pain + "NbOfTxs").First().Value);
-        Assert.Equal("12.50", document.Descendants(Pain + "TtlAmt").First().Value);
+        Assert.Equal("12.50", document.Descendants(Pain + "GrpHdr").Single().Element(Pain + "CtrlSum")!.Value);
+        // The identifiers stand in PmtId only.
+        var transaction = document.Descendants(Pain + "DrctDbtTxInf").Single();
+        Assert.Equal(["InstrId", "EndToEndId"], transaction.Element(Pain + "PmtId")!.Elements().Select(e => e.Name.LocalName));
+        Assert.All(transaction.Element(Pain + "PmtId")!.Elements(), e => Assert.NotEmpty(e.Value));
+        Assert.Null(transaction.Element(Pain + "InstrId"));
+        Assert.Null(transaction.Element(Pain + "EndToEndId"));
+        Assert.Equal("2024-05-17", document.Descendants(Pain + "DtOfSgntr").Single().Value);
         Assert.Contains("AT611904300234573201", xml);
         Assert.Equal("Beitrag 2026", document.Descendants(Pain + "Ustrd").Single().Value);
     }
@@ -47,7 +54,7 @@ public class SepaTests
             Creditor(), new[] { Debit(10m, "M-1", usage: "Beitrag"), Debit(5.25m, "M-2") }));
 
         Assert.All(document.Descendants(Pain + "NbOfTxs"), n => Assert.Equal("2", n.Value));
-        Assert.Equal(15.25m, decimal.Parse(document.Descendants(Pain + "CtrlSum").Single().Value, System.Globalization.CultureInfo.InvariantCulture));
+        Assert.Equal([15.25m, 15.25m], document.Descendants(Pain + "CtrlSum").Select(c => decimal.Parse(c.Value, System.Globalization.CultureInfo.InvariantCulture)));
         Assert.Equal(new[] { "M-1", "M-2" }, document.Descendants(Pain + "MndtId").Select(m => m.Value));
         Assert.Single(document.Descendants(Pain + "RmtInf"));
     }

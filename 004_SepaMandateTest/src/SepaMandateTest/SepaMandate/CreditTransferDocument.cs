@@ -31,8 +31,8 @@ public class GroupHeader
     [XmlElement("NbOfTxs")]
     public int NumberOfTransactions { get; set; } = 1;
 
-    [XmlElement("TtlAmt")]
-    public AmountType TotalAmount { get; set; } = new AmountType();
+    [XmlElement("CtrlSum")]
+    public decimal TotalAmount { get; set; }
 
     [XmlElement("InitgPty")]
     public PartyIdentification InitiatingParty { get; set; } = new PartyIdentification();

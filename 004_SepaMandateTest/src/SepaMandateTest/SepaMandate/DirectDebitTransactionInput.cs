@@ -12,4 +12,5 @@ public class DirectDebitTransactionInput
     public string Usage { get; set; } = string.Empty;
     public string SequenceType { get; set; } = "FRST";
     public DateTime CollectionDate { get; set; } = DateTime.UtcNow.AddDays(5);
+    public DateTime MandateSignatureDate { get; set; } = DateTime.UtcNow;
 }

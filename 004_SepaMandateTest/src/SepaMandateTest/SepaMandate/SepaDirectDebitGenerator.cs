@@ -28,7 +28,8 @@ public static partial class SepaDirectDebitGenerator
         string mandateReference,
         string usage = "",
         string sequenceType = "FRST",
-        DateTime? collectionDate = null)
+        DateTime? collectionDate = null,
+        DateTime? mandateSignatureDate = null)
     {
         var transaction = new DirectDebitTransactionInput
         {
@@ -39,7 +40,8 @@ public static partial class SepaDirectDebitGenerator
             MandateReference = mandateReference,
             Usage = usage,
             SequenceType = sequenceType,
-            CollectionDate = collectionDate ?? DateTime.UtcNow.AddDays(5)
+            CollectionDate = collectionDate ?? DateTime.UtcNow.AddDays(5),
+            MandateSignatureDate = mandateSignatureDate ?? DateTime.UtcNow
         };
 
         return GenerateSepaDirectDebit(sepaCreditor, new[] { transaction });
@@ -65,7 +67,7 @@ public static partial class SepaDirectDebitGenerator
                 GroupHeader = new GroupHeader
                 {
                     NumberOfTransactions = transactionCount,
-                    TotalAmount = new AmountType { Value = totalAmount, Currency = "EUR" },
+                    TotalAmount = totalAmount,
                     InitiatingParty = new PartyIdentification
                     {
                         Name = sepaCreditor.CreditorName,
@@ -132,7 +134,7 @@ public static partial class SepaDirectDebitGenerator
                         MandateRelatedInformation = new MandateRelatedInformation
                         {
                             MandateId = t.MandateReference,
-                            DateOfSignature = DateTime.UtcNow.ToString("yyyy-MM-dd"),
+                            DateOfSignature = t.MandateSignatureDate.ToString("yyyy-MM-dd"),
                             AmendmentIndicator = false
                         },
                         Debtor = new PartyIdentification { Name = t.DebtorName },

@@ -138,11 +138,11 @@ public class DirectDebitTransactionInformation
 	[XmlElement("PmtId")]
 	public PaymentIdentification PaymentId { get; set; } = new();
 
-	[XmlElement("InstrId")]
-	public string InstructionId { get; set; } = Guid.NewGuid().ToString();
+	[XmlIgnore]
+	public string InstructionId { get => PaymentId.InstructionId; set => PaymentId.InstructionId = value; }
 
-	[XmlElement("EndToEndId")]
-	public string EndToEndId { get; set; } = Guid.NewGuid().ToString();
+	[XmlIgnore]
+	public string EndToEndId { get => PaymentId.EndToEndId; set => PaymentId.EndToEndId = value; }
 
 	[XmlElement("Amt")]
 	public AmountType Amount { get; set; } = new();
