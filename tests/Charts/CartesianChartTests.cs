@@ -6,6 +6,7 @@ using Avalonia.Controls.Charts.Rendering.Cartesian;
 using Avalonia.Controls.Charts.Utilities;
 using Avalonia.Headless;
 using Avalonia.Input;
+using Avalonia.Media;
 
 namespace Tests.Charts;
 
@@ -208,10 +209,16 @@ public class CartesianChartTests
     [Fact]
     public void TooltipOfAHoveredPointShowsSeriesTitleCategoryAndValue()
     {
-        WithChart(() => new CartesianChart { SeriesSource = [Sales("Sales", 10, 20)] }, (chart, window) =>
+        WithChart(() => new CartesianChart { SeriesSource = [Sales("Sales", 10, 20)], Background = Brushes.White, Padding = new Thickness(4) }, (chart, window) =>
         {
             window.MouseMove(At(chart, 1));
             Assert.Equal($"Sales\nFeb\nValue: {20.0:N2}", ToolTip.GetTip(chart));
+
+            // Hiding the tooltip leaves the chart's own appearance as the app set it.
+            window.MouseMove(new Point(1, 1));
+            Assert.Null(ToolTip.GetTip(chart));
+            Assert.Same(Brushes.White, chart.Background);
+            Assert.Equal(new Thickness(4), chart.Padding);
         });
     }
 }

@@ -520,12 +520,14 @@ public class ChartTooltip : IDisposable
 
     private void ClearTooltipChrome()
     {
-        _chart.ClearValue(TemplatedControl.BackgroundProperty);
-        _chart.ClearValue(TemplatedControl.BorderBrushProperty);
-        _chart.ClearValue(TemplatedControl.BorderThicknessProperty);
-        _chart.ClearValue(TemplatedControl.PaddingProperty);
-        _chart.ClearValue(TemplatedControl.CornerRadiusProperty);
-        _chart.ClearValue(Border.BoxShadowProperty);
+        // The styling belongs to the tooltip control, not to the chart that shows it.
+        var tip = ToolTip.GetTip(_chart) as ToolTip;
+        tip?.ClearValue(TemplatedControl.BackgroundProperty);
+        tip?.ClearValue(TemplatedControl.BorderBrushProperty);
+        tip?.ClearValue(TemplatedControl.BorderThicknessProperty);
+        tip?.ClearValue(TemplatedControl.PaddingProperty);
+        tip?.ClearValue(TemplatedControl.CornerRadiusProperty);
+        tip?.ClearValue(Border.BoxShadowProperty);
     }
 
     public void Dispose()
