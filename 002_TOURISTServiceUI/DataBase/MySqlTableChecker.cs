@@ -99,6 +99,8 @@ public class MySqlTableChecker
 
             string[] databases = (await ReadDatabasesAsync(cancellationToken).ConfigureAwait(false))
                 .Where(database => !SystemDatabases.Contains(database))
+                // Nur TourIST-Datenbanken (tourist, touristpro1 ...) prüfen; fremde Datenbanken bleiben unberührt.
+                .Where(database => database.StartsWith("tourist", StringComparison.OrdinalIgnoreCase))
                 .ToArray();
 
             var result = new TableCheckResult();

@@ -190,7 +190,7 @@ namespace TOURISTServiceUI.DataBase
             _currentBytes = 0;
             _totalBytes = 0;
             // Connection setzen
-            _mySqlCon?.Open();
+            _mySqlCon?.Dispose();
             var access = CheckConnection();
             if (!access)
             {
@@ -211,6 +211,8 @@ namespace TOURISTServiceUI.DataBase
             try
             {
                 _myBackup.ImportFromFile(_filename);
+                if (_myBackup.LastError != null)
+                    throw _myBackup.LastError;
                 Log.Information("Wiederherstellung abgeschlossen");
                 return true;
             }

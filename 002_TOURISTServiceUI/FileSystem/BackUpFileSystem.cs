@@ -10,11 +10,11 @@ namespace TOURISTServiceUI.FileSystem;
 public class BackUpFileInformation
 {
     // Properties are used for Binding to UI
-    public string Drive { set => _drive = value; }// Laufwerk;
-    public string BaseFolder { set => _folder = value; }// Basisordner;
+    public string Drive { get => _drive; set => _drive = value; }// Laufwerk;
+    public string BaseFolder { get => _folder; set => _folder = value; }// Basisordner;
     public string DataBaseName { get; init; } = string.Empty;
     public DateTime CreationDate { get; init; } // Erstellungsdatum;
-    public string FileName { set => _fileName = value; }// Dateiname;
+    public string FileName { get => _fileName; set => _fileName = value; }// Dateiname;
     public string FileSize { get; init; } = string.Empty;
     public string FilePath { get; init; } = string.Empty;
 

@@ -5,11 +5,11 @@ namespace TOURISTServiceUI.FileSystem
     public class DriveInformation
     {
         public string? Name { get; init; } = string.Empty;
-        public string DriveType { set => _driveType = value; }
-        public string DriveFormat { set => _driveFormat = value; }
-        public ulong AvailableFreeSpace { set => _availableFreeSpace = value; }
-        public ulong TotalFreeSpace { set => _totalFreeSpace = value; }
-        public ulong TotalSize { set => _totalSize = value; }
+        public string DriveType { get => _driveType; set => _driveType = value; }
+        public string DriveFormat { get => _driveFormat; set => _driveFormat = value; }
+        public ulong AvailableFreeSpace { get => _availableFreeSpace; set => _availableFreeSpace = value; }
+        public ulong TotalFreeSpace { get => _totalFreeSpace; set => _totalFreeSpace = value; }
+        public ulong TotalSize { get => _totalSize; set => _totalSize = value; }
 
         public double DiskUsagePercent { get; init; }
 

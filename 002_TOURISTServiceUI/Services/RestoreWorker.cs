@@ -1,4 +1,5 @@
 using TOURISTServiceUI.DataBase;
+using Serilog;
 
 namespace TOURISTServiceUI.Services;
 
@@ -9,12 +10,13 @@ public class RestoreWorker
     public async Task StartRestoreAsync(string filename, CancellationToken cancellationToken)
     {
         var db = new TouristDatabase();
+        Task<bool> backupTask = Task.FromResult(true);
 
         try
         {
             db.ProgressUpdated += (_, e) => ProgressUpdated?.Invoke(this, e);
 
-            var backupTask = Task.Run(() => db.Restore(filename), cancellationToken);
+            backupTask = Task.Run(() => db.Restore(filename), cancellationToken);
 
             while (db.Running || !backupTask.IsCompleted)
             {
@@ -30,6 +32,11 @@ public class RestoreWorker
 
                 await Task.Delay(100, cancellationToken);
             }
+
+            if (!await backupTask)
+            {
+                throw new InvalidOperationException("Details stehen im Protokoll.");
+            }
         }
         catch (OperationCanceledException)
         {
@@ -39,7 +46,18 @@ public class RestoreWorker
                 Message = "Aufgabe Abgebrochen"
             });
         }
+        catch (Exception ex)
+        {
+            Log.Error(ex, "Die Wiederherstellung ist fehlgeschlagen.");
+            ProgressUpdated?.Invoke(this, new ProgressEventArgs
+            {
+                Value = 0,
+                Message = $"Wiederherstellung fehlgeschlagen: {ex.Message}"
+            });
+        }
 
+        // Die Verbindung erst schließen, wenn die Wiederherstellung nicht mehr läuft.
+        await Task.WhenAny(backupTask);
         db.CloseConnection();
     }
 }

@@ -68,6 +68,7 @@ public class FileTests
             items.Select(i => i.CreationDate));
         Assert.Equal("1.50 MiB", items[1].FileSize);
         Assert.Equal(Path.Combine(root, "tourist", "2024010112000000", "export.sql"), items[1].FilePath);
+        Assert.Equal(("/", Path.GetFileName(root), "export.sql"), (items[1].Drive, items[1].BaseFolder, items[1].FileName));
         Assert.Empty(BackUpFileSystem.LoadFiles(Path.Combine(root, "fehlt")));
     }
 

@@ -38,6 +38,7 @@ public class ViewTests
             ip.Text = "127.0.0.1";
             port.SelectedIndex = 0;
             var other = vm.DrivesList.Last(d => d.Name != "/");
+            Assert.Contains(vm.DrivesList, d => d.Name == "/" && d.DriveType != "" && d.DriveFormat != "" && d.TotalSize >= d.TotalFreeSpace && d.TotalFreeSpace >= d.AvailableFreeSpace && d.TotalSize > 0);
             drives.SelectedItem = other;
             Dispatcher.UIThread.RunJobs();
 

@@ -40,6 +40,33 @@ public class WorkerTests
         TouristEnv.Sql("DELETE FROM tsbackup.adr WHERE id > 1; UPDATE tsbackup.adr SET name = 'x'");
         await new RestoreWorker().StartRestoreAsync(backup.FilePath, CancellationToken.None);
         Assert.Equal("Müller,Weiß,Ölberg", TouristEnv.Sql("SELECT GROUP_CONCAT(name ORDER BY id) FROM tsbackup.adr"));
+
+        // One TouristDatabase restores after its own backup left the connection open.
+        var db = new TouristDatabase();
+        Assert.True(db.BackupAll());
+        TouristEnv.Sql("DELETE FROM tsbackup.adr");
+        Assert.True(db.Restore(backup.FilePath));
+        Assert.Equal(3L, TouristEnv.Sql("SELECT COUNT(*) FROM tsbackup.adr"));
+    }
+
+    [Fact]
+    public async Task Restore_reports_a_failure_and_on_cancel_lets_the_running_import_finish()
+    {
+        TouristEnv.Ini();
+        TouristEnv.Sql("DROP DATABASE IF EXISTS tsrestore; CREATE DATABASE tsrestore; CREATE TABLE tsrestore.adr (id INT PRIMARY KEY);");
+        var file = Path.Combine(TouristEnv.TempDir(), "export.sql");
+        var worker = new RestoreWorker();
+        var messages = new ConcurrentQueue<string>();
+        worker.ProgressUpdated += (_, e) => messages.Enqueue(e.Message);
+
+        File.WriteAllText(file, "DAS IST KEIN SQL;");
+        await worker.StartRestoreAsync(file, CancellationToken.None);
+        Assert.Equal("Wiederherstellung fehlgeschlagen: Details stehen im Protokoll.", messages.Last());
+
+        File.WriteAllText(file, "DO SLEEP(2);\nINSERT INTO tsrestore.adr VALUES (1);\n");
+        await worker.StartRestoreAsync(file, new CancellationTokenSource(500).Token);
+        Assert.Contains("Aufgabe Abgebrochen", messages);
+        Assert.Equal(1L, TouristEnv.Sql("SELECT COUNT(*) FROM tsrestore.adr"));
     }
 
     [Theory]
@@ -63,21 +90,22 @@ public class WorkerTests
     public async Task HealthCheck_counts_missing_tables_and_repairs_a_damaged_one()
     {
         TouristEnv.Ini();
-        TouristEnv.Sql("DROP DATABASE IF EXISTS tshealth; CREATE DATABASE tshealth;" +
-            "CREATE TABLE tshealth.adr (id INT PRIMARY KEY) ENGINE=InnoDB; CREATE TABLE tshealth.art (id INT PRIMARY KEY, t VARCHAR(9)) ENGINE=MyISAM;" +
-            "INSERT INTO tshealth.art VALUES (1,'a'),(2,'b'); FLUSH TABLES;");
+        TouristEnv.Sql("DROP DATABASE IF EXISTS touristhealth; CREATE DATABASE touristhealth;" +
+            "CREATE TABLE touristhealth.adr (id INT PRIMARY KEY) ENGINE=InnoDB; CREATE TABLE touristhealth.art (id INT PRIMARY KEY, t VARCHAR(9)) ENGINE=MyISAM;" +
+            "INSERT INTO touristhealth.art VALUES (1,'a'),(2,'b'); DROP DATABASE IF EXISTS shop; CREATE DATABASE shop; CREATE TABLE shop.adr (id INT); FLUSH TABLES;");
         // Bytes behind the last record: CHECK TABLE reports the data file as corrupt.
-        File.AppendAllText(Path.Combine((string)TouristEnv.Sql("SELECT @@datadir")!, "tshealth", "art.MYD"), "damaged-bytes");
+        File.AppendAllText(Path.Combine((string)TouristEnv.Sql("SELECT @@datadir")!, "touristhealth", "art.MYD"), "damaged-bytes");
 
         var worker = new HealthCheckWorker();
         var messages = new ConcurrentQueue<string>();
         worker.ProgressUpdated += (_, e) => messages.Enqueue(e.Message);
         await worker.StartHealthAsync(CancellationToken.None);
 
-        Assert.Contains("Die Tabelle tshealth.adr ist in Ordnung.", messages);
-        Assert.Contains("Die Tabelle tshealth.art wurde repariert.", messages);
-        Assert.Contains("Die Tabelle tshealth.kar existiert nicht.", messages);
-        Assert.Equal(42, messages.Count(m => m.StartsWith("Die Tabelle tshealth.") && m.EndsWith("existiert nicht.")));
+        Assert.Contains("Die Tabelle touristhealth.adr ist in Ordnung.", messages);
+        Assert.Contains("Die Tabelle touristhealth.art wurde repariert.", messages);
+        Assert.Contains("Die Tabelle touristhealth.kar existiert nicht.", messages);
+        Assert.Equal(42, messages.Count(m => m.StartsWith("Die Tabelle touristhealth.") && m.EndsWith("existiert nicht.")));
+        Assert.DoesNotContain(messages, m => m.Contains("shop."));
         Assert.Matches(@"^Integritätsprüfung abgeschlossen: \d+ Datenbanken, \d+ Tabellen, [1-9]\d* repariert, \d+ fehlen, 0 Fehler\.$", messages.Last());
     }
 
