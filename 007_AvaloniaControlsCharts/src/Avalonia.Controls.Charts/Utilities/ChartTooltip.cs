@@ -521,13 +521,16 @@ public class ChartTooltip : IDisposable
     private void ClearTooltipChrome()
     {
         // The styling belongs to the tooltip control, not to the chart that shows it.
-        var tip = ToolTip.GetTip(_chart) as ToolTip;
-        tip?.ClearValue(TemplatedControl.BackgroundProperty);
-        tip?.ClearValue(TemplatedControl.BorderBrushProperty);
-        tip?.ClearValue(TemplatedControl.BorderThicknessProperty);
-        tip?.ClearValue(TemplatedControl.PaddingProperty);
-        tip?.ClearValue(TemplatedControl.CornerRadiusProperty);
-        tip?.ClearValue(Border.BoxShadowProperty);
+        if (ToolTip.GetTip(_chart) is not ToolTip tip)
+        {
+            return;
+        }
+        tip.ClearValue(TemplatedControl.BackgroundProperty);
+        tip.ClearValue(TemplatedControl.BorderBrushProperty);
+        tip.ClearValue(TemplatedControl.BorderThicknessProperty);
+        tip.ClearValue(TemplatedControl.PaddingProperty);
+        tip.ClearValue(TemplatedControl.CornerRadiusProperty);
+        tip.ClearValue(Border.BoxShadowProperty);
     }
 
     public void Dispose()
