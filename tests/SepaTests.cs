@@ -38,8 +38,9 @@ public class SepaTests
         Assert.Equal("12.50", document.Descendants(Pain + "GrpHdr").Single().Element(Pain + "CtrlSum")!.Value);
         // The identifiers stand in PmtId only.
         var transaction = document.Descendants(Pain + "DrctDbtTxInf").Single();
-        Assert.Equal(["InstrId", "EndToEndId"], transaction.Element(Pain + "PmtId")!.Elements().Select(e => e.Name.LocalName));
-        Assert.All(transaction.Element(Pain + "PmtId")!.Elements(), e => Assert.NotEmpty(e.Value));
+        var paymentId = transaction.Element(Pain + "PmtId")!;
+        Assert.Equal(["InstrId", "EndToEndId"], paymentId.Elements().Select(e => e.Name.LocalName));
+        Assert.All(paymentId.Elements(), e => Assert.NotEmpty(e.Value));
         Assert.Null(transaction.Element(Pain + "InstrId"));
         Assert.Null(transaction.Element(Pain + "EndToEndId"));
         Assert.Equal("2024-05-17", document.Descendants(Pain + "DtOfSgntr").Single().Value);
