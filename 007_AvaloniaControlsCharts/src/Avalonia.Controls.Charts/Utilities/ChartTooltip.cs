@@ -111,8 +111,7 @@ public class ChartTooltip : IDisposable
     {
         // The PointerExited event may fire when a child tooltip receives the pointer.
         // Check if the pointer is still within the chart bounds before hiding.
-        var chartBounds = _chart.Bounds;
-        var localChartBounds = new Rect(chartBounds.Size);
+        var localChartBounds = new Rect(_chart.Bounds.Size);
         var pointerPosition = e.GetPosition(_chart);
         if (localChartBounds.Contains(pointerPosition))
         {
@@ -169,18 +168,16 @@ public class ChartTooltip : IDisposable
 
         // Find the hit region directly in HitRegions instead of
         // mapping the clicked data point back to a pixel position.
-        var args = e;
         var hitRegion = _chart.HitRegions.FirstOrDefault(r =>
-            ReferenceEquals(r.Selectable as ChartSeries, args.Series) &&
-            r.DataPointIndex == args.DataPointIndex &&
-            r.Value.Equals(args.Value) &&
-            Equals(r.Category, args.Category));
+            ReferenceEquals(r.Selectable as ChartSeries, e.Series) &&
+            r.DataPointIndex == e.DataPointIndex &&
+            r.Value.Equals(e.Value) &&
+            Equals(r.Category, e.Category));
 
         if (hitRegion.Source != null)
         {
             _lastHitRegion = hitRegion;
-            Point position = hitRegion.Bounds.Center;
-            ShowTooltip(hitRegion, position);
+            ShowTooltip(hitRegion, hitRegion.Bounds.Center);
             _hoverTimer?.Stop();
             _hoverTimer?.Start();
         }
