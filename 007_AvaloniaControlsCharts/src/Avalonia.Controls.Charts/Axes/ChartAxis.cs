@@ -272,7 +272,7 @@ public abstract class ChartAxis : TemplatedControl
         TickLineStrokeProperty,
         TickLineStrokeThicknessProperty,
 
-        // New properties
+        // Label, grid line and placement properties
         ShowLabelsProperty,
         ShowGridLinesProperty,
         ShowMinorGridLinesProperty,
