@@ -42,12 +42,12 @@ namespace TeldaZo
             {
                 if (_disposed)
                 {
-                    return InitializeResult.Failure(new Error(1010, "The client has been closed."));
+                    return InitializeResult.Failure(new Error(ClientErrorCode.ClientDisposed, "The client has been closed."));
                 }
 
                 if (_initialized)
                 {
-                    return InitializeResult.Failure(new Error(1000, "The client is already initialized."));
+                    return InitializeResult.Failure(new Error(ClientErrorCode.InvalidConfiguration, "The client is already initialized."));
                 }
 
                 Uri parsedBaseUri;
@@ -59,7 +59,7 @@ namespace TeldaZo
                     parsedBaseUri.Query.Length != 0 ||
                     parsedBaseUri.Fragment.Length != 0)
                 {
-                    return InitializeResult.Failure(new Error(1000, "A valid HTTPS server origin without a path is required."));
+                    return InitializeResult.Failure(new Error(ClientErrorCode.InvalidConfiguration, "A valid HTTPS server origin without a path is required."));
                 }
 
                 try
@@ -84,7 +84,7 @@ namespace TeldaZo
                     EnsureInitialized();
                     if (string.IsNullOrWhiteSpace(username) || string.IsNullOrWhiteSpace(password))
                     {
-                        throw Failure(1001, "Username and password are required.");
+                        throw Failure(ClientErrorCode.InvalidArgument, "Username and password are required.");
                     }
 
                     ClearSession();
@@ -128,14 +128,14 @@ namespace TeldaZo
                         {
                             if (document == null)
                             {
-                                throw Failure(1008, "The asset response was empty.");
+                                throw Failure(ClientErrorCode.InvalidResponse, "The asset response was empty.");
                             }
 
                             JsonElement root = document.RootElement;
                             JsonElement data;
                             if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("data", out data) || data.ValueKind != JsonValueKind.Array)
                             {
-                                throw Failure(1009, "The asset response did not contain a data array.");
+                                throw Failure(ClientErrorCode.MissingData, "The asset response did not contain a data array.");
                             }
 
                             int count = 0;
@@ -166,7 +166,7 @@ namespace TeldaZo
                         }
                     }
 
-                    throw Failure(1009, "Asset pagination exceeded the supported page limit.");
+                    throw Failure(ClientErrorCode.MissingData, "Asset pagination exceeded the supported page limit.");
                 },
                 GetAssetsResult.Failure);
         }
@@ -215,7 +215,7 @@ namespace TeldaZo
                     {
                         if (onlineTelemetry == null || onlineTelemetry.RootElement.ValueKind != JsonValueKind.Object)
                         {
-                            throw Failure(1008, "The outlet online-status response had an unexpected JSON structure.");
+                            throw Failure(ClientErrorCode.InvalidResponse, "The outlet online-status response had an unexpected JSON structure.");
                         }
 
                         OutletInfo[] onlineOutlets = outlets.Where(outlet =>
@@ -246,7 +246,7 @@ namespace TeldaZo
                             if ((onlineOutlets.Length != 0 && (meterTelemetry == null || meterTelemetry.RootElement.ValueKind != JsonValueKind.Object)) ||
                                 attributes == null || attributes.RootElement.ValueKind != JsonValueKind.Array)
                             {
-                                throw Failure(1008, "Snapshot responses had an unexpected JSON structure.");
+                                throw Failure(ClientErrorCode.InvalidResponse, "Snapshot responses had an unexpected JSON structure.");
                             }
 
                             foreach (OutletInfo outlet in outlets)
@@ -290,7 +290,7 @@ namespace TeldaZo
                     ValidateWriteKeys(assetId, outletKey);
                     if (absoluteKwh < 0)
                     {
-                        throw Failure(1001, "The absolute energy limit cannot be negative.");
+                        throw Failure(ClientErrorCode.InvalidArgument, "The absolute energy limit cannot be negative.");
                     }
 
                     EnsureAuthenticated();
@@ -312,7 +312,7 @@ namespace TeldaZo
                     ValidateWriteKeys(assetId, outletKey);
                     if (absoluteKwh < 0)
                     {
-                        throw Failure(1001, "The absolute energy limit cannot be negative.");
+                        throw Failure(ClientErrorCode.InvalidArgument, "The absolute energy limit cannot be negative.");
                     }
 
                     EnsureAuthenticated();
@@ -366,12 +366,12 @@ namespace TeldaZo
         {
             if (_disposed)
             {
-                throw Failure(1010, "The client has been closed.");
+                throw Failure(ClientErrorCode.ClientDisposed, "The client has been closed.");
             }
 
             if (!_initialized || _httpClient == null || _baseUri == null)
             {
-                throw Failure(1000, "The client has not been initialized.");
+                throw Failure(ClientErrorCode.InvalidConfiguration, "The client has not been initialized.");
             }
         }
 
@@ -380,7 +380,7 @@ namespace TeldaZo
             EnsureInitialized();
             if (string.IsNullOrWhiteSpace(_accessToken))
             {
-                throw Failure(1002, "The client is not authenticated.");
+                throw Failure(ClientErrorCode.NotAuthenticated, "The client is not authenticated.");
             }
         }
 
@@ -388,7 +388,7 @@ namespace TeldaZo
         {
             if (string.IsNullOrWhiteSpace(assetId))
             {
-                throw Failure(1001, "An asset ID is required.");
+                throw Failure(ClientErrorCode.InvalidArgument, "An asset ID is required.");
             }
         }
 
@@ -397,7 +397,7 @@ namespace TeldaZo
             ValidateAssetId(assetId);
             if (string.IsNullOrWhiteSpace(outletKey))
             {
-                throw Failure(1001, "An outlet key is required.");
+                throw Failure(ClientErrorCode.InvalidArgument, "An outlet key is required.");
             }
         }
 
@@ -418,7 +418,7 @@ namespace TeldaZo
         {
             if (string.IsNullOrWhiteSpace(_refreshToken))
             {
-                throw Failure(1003, "No refresh token is available.");
+                throw Failure(ClientErrorCode.AuthenticationFailed, "No refresh token is available.");
             }
 
             var body = new Dictionary<string, string>(StringComparer.Ordinal)
@@ -446,7 +446,7 @@ namespace TeldaZo
 
             if (string.IsNullOrWhiteSpace(_username) || string.IsNullOrWhiteSpace(_password))
             {
-                throw new ClientFailure(refreshError ?? new Error(1003, "Session renewal failed and login credentials are unavailable."));
+                throw new ClientFailure(refreshError ?? new Error(ClientErrorCode.AuthenticationFailed, "Session renewal failed and login credentials are unavailable."));
             }
 
             try
@@ -484,7 +484,7 @@ namespace TeldaZo
                 {
                     if (string.IsNullOrWhiteSpace(_accessToken))
                     {
-                        throw Failure(1002, "The client is not authenticated.");
+                        throw Failure(ClientErrorCode.NotAuthenticated, "The client is not authenticated.");
                     }
 
                     request.Headers.TryAddWithoutValidation("X-Authorization", "Bearer " + _accessToken);
@@ -502,7 +502,7 @@ namespace TeldaZo
                     if (!response.IsSuccessStatusCode)
                     {
                         int? serverErrorCode = TryReadServerErrorCode(responseText);
-                        int defaultCode = authenticated ? 1007 : 1003;
+                        int defaultCode = authenticated ? ClientErrorCode.HttpError : ClientErrorCode.AuthenticationFailed;
                         string message = authenticated
                             ? "The API request was rejected."
                             : "Authentication request was rejected.";
@@ -520,7 +520,7 @@ namespace TeldaZo
                     }
                     catch (JsonException)
                     {
-                        throw Failure(1008, "The API returned invalid JSON.");
+                        throw Failure(ClientErrorCode.InvalidResponse, "The API returned invalid JSON.");
                     }
                 }
             }
@@ -539,7 +539,7 @@ namespace TeldaZo
                 refreshToken.ValueKind != JsonValueKind.String ||
                 string.IsNullOrWhiteSpace(refreshToken.GetString()))
             {
-                throw Failure(1003, "The authentication response did not contain both tokens.");
+                throw Failure(ClientErrorCode.AuthenticationFailed, "The authentication response did not contain both tokens.");
             }
 
             _accessToken = token.GetString();
@@ -554,7 +554,7 @@ namespace TeldaZo
             {
                 if (attributes == null || attributes.RootElement.ValueKind != JsonValueKind.Array)
                 {
-                    throw Failure(1009, "The site_configuration response was missing.");
+                    throw Failure(ClientErrorCode.MissingData, "The site_configuration response was missing.");
                 }
 
                 JsonElement configurationValue = default;
@@ -575,7 +575,7 @@ namespace TeldaZo
 
                 if (!found || configurationValue.ValueKind == JsonValueKind.Null || configurationValue.ValueKind == JsonValueKind.Undefined)
                 {
-                    throw Failure(1009, "site_configuration was not present for this asset.");
+                    throw Failure(ClientErrorCode.MissingData, "site_configuration was not present for this asset.");
                 }
 
                 JsonDocument configurationDocument = null;
@@ -590,13 +590,13 @@ namespace TeldaZo
                         }
                         catch (JsonException)
                         {
-                            throw Failure(1008, "site_configuration contained invalid JSON.");
+                            throw Failure(ClientErrorCode.InvalidResponse, "site_configuration contained invalid JSON.");
                         }
                     }
 
                     if (configurationValue.ValueKind != JsonValueKind.Object)
                     {
-                        throw Failure(1008, "site_configuration was not a JSON object.");
+                        throw Failure(ClientErrorCode.InvalidResponse, "site_configuration was not a JSON object.");
                     }
 
                     var outlets = new List<OutletInfo>();
@@ -928,20 +928,20 @@ namespace TeldaZo
 
             if (exception is TaskCanceledException || exception is TimeoutException)
             {
-                return new Error(1005, "The API request timed out.");
+                return new Error(ClientErrorCode.Timeout, "The API request timed out.");
             }
 
             if (exception is HttpRequestException)
             {
-                return new Error(1006, "The API request could not reach the server.");
+                return new Error(ClientErrorCode.NetworkError, "The API request could not reach the server.");
             }
 
             if (exception is JsonException)
             {
-                return new Error(1008, "The API returned invalid JSON.");
+                return new Error(ClientErrorCode.InvalidResponse, "The API returned invalid JSON.");
             }
 
-            return new Error(1099, "An unexpected client error occurred.");
+            return new Error(ClientErrorCode.UnexpectedError, "An unexpected client error occurred.");
         }
     }
 }
