@@ -201,7 +201,7 @@ namespace TeldaZo
                     }
 
                     string onlineKeys = string.Join(",", outlets.Select(outlet => Uri.EscapeDataString(outlet.Key + "_online")));
-                    string idleKeys = string.Join(",", outlets.SelectMany(outlet => new string[]
+                    string attributeKeys = string.Join(",", outlets.SelectMany(outlet => new string[]
                     {
                         Uri.EscapeDataString(outlet.Key),
                         Uri.EscapeDataString("ch_limit_" + outlet.Key)
@@ -210,7 +210,7 @@ namespace TeldaZo
                     string onlinePath = "api/plugins/telemetry/ASSET/" + Uri.EscapeDataString(assetId) +
                         "/values/timeseries?keys=" + onlineKeys;
                     string attributesPath = "api/plugins/telemetry/ASSET/" + Uri.EscapeDataString(assetId) +
-                        "/values/attributes/SERVER_SCOPE?keys=" + idleKeys;
+                        "/values/attributes/SERVER_SCOPE?keys=" + attributeKeys;
                     using (JsonDocument onlineTelemetry = await SendProtectedJsonAsync(HttpMethod.Get, onlinePath, null).ConfigureAwait(false))
                     {
                         if (onlineTelemetry == null || onlineTelemetry.RootElement.ValueKind != JsonValueKind.Object)
@@ -624,10 +624,10 @@ namespace TeldaZo
 
         private static OutletSnapshot ParseSnapshot(OutletInfo outlet, JsonElement onlineTelemetry, JsonElement? meterTelemetry, JsonElement? attributes)
         {
-            string dashboard = string.Empty;
-            bool hasDashboard = false;
-            long dashboardTimestamp = 0;
-            bool hasDashboardTimestamp = false;
+            string meterKwh = string.Empty;
+            bool hasMeterKwh = false;
+            long meterTimestamp = 0;
+            bool hasMeterTimestamp = false;
 
             bool online = false;
             bool hasOnline = false;
@@ -664,7 +664,7 @@ namespace TeldaZo
 
             if (online && meterTelemetry.HasValue && meterTelemetry.Value.ValueKind == JsonValueKind.Object)
             {
-                ReadTelemetry(meterTelemetry.Value, outlet.Key, out dashboard, out hasDashboard, out dashboardTimestamp, out hasDashboardTimestamp, false);
+                ReadTelemetry(meterTelemetry.Value, outlet.Key, out meterKwh, out hasMeterKwh, out meterTimestamp, out hasMeterTimestamp, false);
             }
 
             if (attributes.HasValue && attributes.Value.ValueKind == JsonValueKind.Array)
@@ -701,10 +701,10 @@ namespace TeldaZo
 
             return new OutletSnapshot(
                 outlet,
-                dashboard,
-                hasDashboard,
-                dashboardTimestamp,
-                hasDashboardTimestamp,
+                meterKwh,
+                hasMeterKwh,
+                meterTimestamp,
+                hasMeterTimestamp,
                 online,
                 hasOnline,
                 onlineTimestamp,
