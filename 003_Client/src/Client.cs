@@ -604,10 +604,10 @@ namespace TeldaZo
                     {
                         if (outlet.Value.ValueKind == JsonValueKind.Object)
                         {
-                            string description = GetOptionalString(outlet.Value, "d");
+                            string deviceId = GetOptionalString(outlet.Value, "d");
                             string deviceName = GetOptionalString(outlet.Value, "dn");
                             int? channel = GetOptionalInt32(outlet.Value, "c");
-                            outlets.Add(new OutletInfo(outlet.Name, description, deviceName, channel));
+                            outlets.Add(new OutletInfo(outlet.Name, deviceId, deviceName, channel));
                         }
                     }
 
