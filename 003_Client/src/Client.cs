@@ -492,8 +492,7 @@ namespace TeldaZo
 
                 if (body != null)
                 {
-                    string serializedBody = JsonSerializer.Serialize(body);
-                    request.Content = new StringContent(serializedBody, Encoding.UTF8, "application/json");
+                    request.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
                 }
 
                 using (HttpResponseMessage response = await _httpClient!.SendAsync(request).ConfigureAwait(false))
