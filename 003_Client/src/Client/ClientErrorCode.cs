@@ -26,12 +26,12 @@ public sealed class ClientErrorCode
     public const int InvalidArgument = 1_001;
 
     /// <summary>
-    /// The operation requires initialization.
+    /// The operation requires authentication.
     /// </summary>
     public const int NotAuthenticated = 1_002;
 
     /// <summary>
-    /// Initialization failed for the configured credential reasons.
+    /// Login or session renewal failed.
     /// </summary>
     public const int AuthenticationFailed = 1_003;
 
