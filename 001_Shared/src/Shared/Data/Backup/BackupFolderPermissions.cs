@@ -113,11 +113,11 @@ public static class BackupFolderPermissions {
         }
 
         public void ReadFile(string path) {
-            using var output = new FileStream(
+            using var input = new FileStream(
                 path, FileMode.Open, FileAccess.Read,
                 FileShare.ReadWrite | FileShare.Delete);
 
-            if (output.ReadByte() != 90) {
+            if (input.ReadByte() != 90) {
                 throw new IOException(
                     "Die Prüfdatei konnte nicht korrekt gelesen werden.");
             }
