@@ -10,15 +10,15 @@ public class RestoreWorker
     public async Task StartRestoreAsync(string filename, CancellationToken cancellationToken)
     {
         var db = new TouristDatabase();
-        Task<bool> backupTask = Task.FromResult(true);
+        Task<bool> restoreTask = Task.FromResult(true);
 
         try
         {
             db.ProgressUpdated += (_, e) => ProgressUpdated?.Invoke(this, e);
 
-            backupTask = Task.Run(() => db.Restore(filename), cancellationToken);
+            restoreTask = Task.Run(() => db.Restore(filename), cancellationToken);
 
-            while (db.Running || !backupTask.IsCompleted)
+            while (db.Running || !restoreTask.IsCompleted)
             {
                 if (cancellationToken.IsCancellationRequested)
                 {
@@ -33,7 +33,7 @@ public class RestoreWorker
                 await Task.Delay(100, cancellationToken);
             }
 
-            if (!await backupTask)
+            if (!await restoreTask)
             {
                 throw new InvalidOperationException("Details stehen im Protokoll.");
             }
@@ -57,7 +57,7 @@ public class RestoreWorker
         }
 
         // Die Verbindung erst schließen, wenn die Wiederherstellung nicht mehr läuft.
-        await Task.WhenAny(backupTask);
+        await Task.WhenAny(restoreTask);
         db.CloseConnection();
     }
 }
