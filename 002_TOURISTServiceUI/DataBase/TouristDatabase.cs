@@ -115,9 +115,9 @@ namespace TOURISTServiceUI.DataBase
             _myBackup.ExportProgressChanged += ProgressChanged;
             // Load databases
             _mySqlCmd.CommandText = "show databases;";
-            var a = new MySqlDataAdapter(_mySqlCmd);
+            var adapter = new MySqlDataAdapter(_mySqlCmd);
             var dt = new DataTable();
-            a.Fill(dt);
+            adapter.Fill(dt);
             foreach (DataRow myRow in dt.Rows)
             {
                 var currentDbName = myRow[0]?.ToString() ?? "";
@@ -141,7 +141,7 @@ namespace TOURISTServiceUI.DataBase
                                 case 1: path = _backupPath2 ?? string.Empty; break;
                                 case 2: path = _backupPath3 ?? string.Empty; break;
                             }
-                            fs(currentDbName, path);
+                            CopyToAdditionalBackup(currentDbName, path);
                         }
                     }
 
@@ -417,7 +417,7 @@ namespace TOURISTServiceUI.DataBase
             "test"
         };
 
-        private void fs(string dbname, string currPath)
+        private void CopyToAdditionalBackup(string dbname, string currPath)
         {
             if (string.IsNullOrWhiteSpace(currPath))
             {
