@@ -178,7 +178,7 @@ namespace TOURISTServiceUI.DataBase
             _currentBytes = (int)e.CurrentRowIndexInAllTables;
             double complete = 0;
             if (_totalBytes != 0)
-                complete = ((double)_currentBytes / (double)_totalBytes) * 100;
+                complete = ((double)_currentBytes / _totalBytes) * 100;
             Progress = (int)complete;
             ProgressUpdated?.Invoke(this, new ProgressEventArgs { Value = complete, Message = "Sichere: " + _currentDb, IsRunning = Running });
         }
@@ -231,7 +231,7 @@ namespace TOURISTServiceUI.DataBase
             _currentBytes = (int)e.CurrentBytes;
             double complete = 0;
             if (_totalBytes != 0)
-                complete = ((double)_currentBytes / (double)_totalBytes) * 100;
+                complete = ((double)_currentBytes / _totalBytes) * 100;
             Progress = (int)complete;
             ProgressUpdated?.Invoke(this, new ProgressEventArgs { Value = complete, Message = "Wiederherstellung: " + _currentDb });
         }

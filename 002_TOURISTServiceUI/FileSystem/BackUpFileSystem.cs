@@ -161,7 +161,7 @@ public static class BackUpFileSystem
     // Max. 2 Stellen nach dem Komma.
     private static string SizeToMiB(long size)
     {
-        return ((Double)size / (1024.0 * 1024.0)).ToString(
+        return (size / (1024.0 * 1024.0)).ToString(
             "N2",
             CultureInfo.InvariantCulture) + " MiB";
     }
