@@ -84,18 +84,16 @@ public static class BackUpFileSystem
             items = new ObservableCollection<BackUpFileInformation>();
         }
 
-        var sortedItmes = items.OrderByDescending(x => x.CreationDate);
+        var sortedItems = items.OrderByDescending(x => x.CreationDate);
         var sorted = new ObservableCollection<BackUpFileInformation>();
 
-        foreach (var item in sortedItmes)
+        foreach (var item in sortedItems)
         {
             sorted.Add(item);
 
         }
 
-        items = sorted;
-
-        return items;
+        return sorted;
     }
 
     // Laufwerke der Anwendung für die Sicherung anzeigen.
