@@ -223,7 +223,7 @@ namespace TOURISTServiceUI.FileSystem
             var probePath = $@"{remotePath}\{probeName}";
             var displayProbePath = $@"{displayPath}\{probeName}";
             object? probeHandle = null;
-            FileStatus status2;
+            FileStatus fileStatus;
             var action = "create probe file";
             var success = false;
 
@@ -231,7 +231,7 @@ namespace TOURISTServiceUI.FileSystem
             {
                 var status = fileStore.CreateFile(
                     out var handle,
-                    out status2,
+                    out fileStatus,
                     probePath,
                     AccessMask.GENERIC_READ | AccessMask.GENERIC_WRITE | AccessMask.DELETE,
                     SMBLibrary.FileAttributes.Normal,
