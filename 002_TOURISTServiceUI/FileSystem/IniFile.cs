@@ -180,10 +180,10 @@ namespace TOURISTServiceUI.FileSystem {
             // No BOM on purpose.
             encoding ??= new UTF8Encoding(encoderShouldEmitUTF8Identifier: false);
 
-            string nucContent = ToString();
+            string content = ToString();
 
             ApplicationPaths.EnsureParentDirectory(_iniFileName);
-            File.WriteAllText(_iniFileName, nucContent, encoding);
+            File.WriteAllText(_iniFileName, content, encoding);
             _modified = false;
         }
 
