@@ -56,12 +56,12 @@ public partial class MainWindow : Window
 
             // Port aus der INI-Datei lesen und setzen
             var port = AppServices.Ini?.Read("EES", "PORT", "3306") ?? "3306";
-            var portIndex = port switch {
+            var serverPort = port switch {
                 "1" => "3306",
                 "2" => "3308",
                 _ => port
             };
-            _thisDb.ServerPort = viewModel.ServerPort = portIndex;
+            _thisDb.ServerPort = viewModel.ServerPort = serverPort;
 
             var portSelector = this.FindControl<ComboBox>("PortSelector");
             if (portSelector is not null) {
@@ -181,12 +181,12 @@ public partial class MainWindow : Window
     // Ereignisbehandlung für das TextChanged-Ereignis
     private void IpAddress_Changed(object? sender, TextChangedEventArgs e)
     {
-        if (sender is TextBox textBlock && DataContext is MainViewModel)
+        if (sender is TextBox textBox && DataContext is MainViewModel)
         {
-            if (string.IsNullOrEmpty(textBlock.Text)) { return; } // Sicherstellen, dass der Text nicht null oder leer ist
+            if (string.IsNullOrEmpty(textBox.Text)) { return; } // Sicherstellen, dass der Text nicht null oder leer ist
             
             // IP in die Datenbank eintragen
-            _thisDb.ServerAddress = textBlock.Text;
+            _thisDb.ServerAddress = textBox.Text;
             AppServices.Ini?.Write("EES", "IpAdresse", _thisDb.ServerAddress ?? "");
             AppServices.Ini?.Save();
         }
@@ -201,11 +201,11 @@ public partial class MainWindow : Window
     /// </remarks>
     private void Port_Changed(object? sender, SelectionChangedEventArgs e)
     {
-        if (sender is ComboBox modus && DataContext is MainViewModel)
+        if (sender is ComboBox portSelector && DataContext is MainViewModel)
         {
             // Sicherstellen, dass ein Eintrag ausgewählt ist
-            if (modus.SelectedItem is null) { return; }
-            var port = modus.Text ?? string.Empty;
+            if (portSelector.SelectedItem is null) { return; }
+            var port = portSelector.Text ?? string.Empty;
 
             // Verbindung in die Datenbank eintragen
             _thisDb.ServerPort = port;
