@@ -28,7 +28,6 @@ public class AppHelpers
     public static string UnCrypt(string encoder)
     {
         string userPass = Environment.GetEnvironmentVariable("TP_Licensing", EnvironmentVariableTarget.Machine) ?? Environment.GetEnvironmentVariable("TP_Licensing") ?? string.Empty;
-        _ = StringCipher.Decrypt(encoder, userPass);
         return StringCipher.Decrypt(encoder, userPass);
     }
 }
