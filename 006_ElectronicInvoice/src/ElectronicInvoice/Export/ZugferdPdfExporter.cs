@@ -44,8 +44,7 @@ public static partial class ZugferdPdfExporter
             .SetMetadata(new PdfDocumentMetadata { Title = "Rechnung " + invoice.InvoiceNumber, Author = invoice.Seller.Name, Subject = "Elektronische Rechnung - Factur-X EN 16931", Language = "de-DE", CreationDate = now, ModificationDate = now })
             .SetOutputIntent(icc, "sRGB", null, "http://www.color.org", "sRGB IEC61966-2.1");
         Render(new InvoiceLayout(builder, regular, bold), invoice);
-        var untagged = builder.Build();
-        return ApplyPdfA3Extensions(untagged, xml, now);
+        return ApplyPdfA3Extensions(builder.Build(), xml, now);
     }
 
     private static byte[] ReadResource(string filename)
@@ -56,7 +55,6 @@ public static partial class ZugferdPdfExporter
         s.ReadExactly(data);
         return data;
     }
-
 
     private static byte[] ApplyPdfA3Extensions(byte[] bytes, byte[] xml, DateTimeOffset now)
     {
@@ -158,7 +156,7 @@ public static partial class ZugferdPdfExporter
         layout.Space(18);
         if (i.DueDate is { } due) Meta("Fällig am: " + Date(due));
         Meta(i.PaymentTermsText);
-        if (!string.IsNullOrWhiteSpace(i.Iban)) Meta("Zahlungsart: SEPA-Überweisung\nIBAN: " + i.Iban!.Replace(" ", ""));
+        if (!string.IsNullOrWhiteSpace(i.Iban)) Meta("Zahlungsart: SEPA-Überweisung\nIBAN: " + i.Iban.Replace(" ", ""));
         Meta(Line("Verwendungszweck", i.PaymentReference));
         foreach (var note in i.Notes.Concat(i.GetLegalNotes())) Meta(note);
         layout.Space(13); layout.Text("Elektronische Rechnung | Factur-X EN 16931", 8);
