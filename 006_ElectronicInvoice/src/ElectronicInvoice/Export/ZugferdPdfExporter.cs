@@ -110,55 +110,55 @@ public static partial class ZugferdPdfExporter
         finally { if (File.Exists(staging)) File.Delete(staging); }
     }
 
-    private static void Render(InvoiceLayout layout, ElectronicInvoice.Models.ElectronicInvoice i)
+    private static void Render(InvoiceLayout layout, ElectronicInvoice.Models.ElectronicInvoice invoice)
     {
         static string Number(decimal n) => n.ToString("0.############################", De); static string Date(DateOnly d) => d.ToString("dd.MM.yyyy", De);
         static string Address(PostalAddress a) => Block(a.Street, string.IsNullOrWhiteSpace(a.PostalCode) ? a.City : a.PostalCode + " " + a.City, a.CountrySubdivision, a.CountryCode);
         static string Party(InvoiceParty p) => Block(p.Name, Address(p.Address));
         layout.Text("RECHNUNG", 27, true, 7);
-        layout.Text(i.InvoiceNumber, 14, true, 19);
-        var seller = Block(Party(i.Seller), Line("USt-IdNr.", i.Seller.VatId), Line("Steuernummer", i.Seller.TaxNumber), Line("Rechtsform", i.Seller.LegalForm), Line("Registergericht", i.Seller.RegisterCourt), Line("Registernummer", i.Seller.RegisterNumber), Line("Geschäftsführung", string.Join(", ", i.Seller.ManagingDirectors)), Line("Kontakt", i.Seller.ContactName), Line("Telefon", i.Seller.Phone), Line("E-Mail", i.Seller.Email), Line("E-Adresse", Contact(i.Seller)));
-        var buyer = Block(Party(i.Buyer), Line("USt-IdNr.", i.Buyer.VatId), Line("E-Adresse", Contact(i.Buyer)));
+        layout.Text(invoice.InvoiceNumber, 14, true, 19);
+        var seller = Block(Party(invoice.Seller), Line("USt-IdNr.", invoice.Seller.VatId), Line("Steuernummer", invoice.Seller.TaxNumber), Line("Rechtsform", invoice.Seller.LegalForm), Line("Registergericht", invoice.Seller.RegisterCourt), Line("Registernummer", invoice.Seller.RegisterNumber), Line("Geschäftsführung", string.Join(", ", invoice.Seller.ManagingDirectors)), Line("Kontakt", invoice.Seller.ContactName), Line("Telefon", invoice.Seller.Phone), Line("E-Mail", invoice.Seller.Email), Line("E-Adresse", Contact(invoice.Seller)));
+        var buyer = Block(Party(invoice.Buyer), Line("USt-IdNr.", invoice.Buyer.VatId), Line("E-Adresse", Contact(invoice.Buyer)));
         var headerWidths = new[] { 50, 50 };
         layout.Row(new[] { "Rechnungsaussteller", "Rechnungsempfänger" }, headerWidths, 9, true, Pale);
         layout.Row(new[] { seller, buyer }, headerWidths, 10, background: Pale);
         layout.Space(16);
         void Meta(string? s) { if (!string.IsNullOrWhiteSpace(s)) layout.Text(s, 10, false, 4); }
-        Meta("Rechnungsdatum: " + Date(i.IssueDate));
-        if (i.SupplyDate is { } d) Meta("Leistungsdatum: " + Date(d));
-        if (i.SupplyPeriodFrom is { } pf && i.SupplyPeriodTo is { } pt) Meta("Leistungszeitraum: " + Date(pf) + " - " + Date(pt));
-        if (i.DeliveryAddress is { } delivery) Meta("Lieferadresse: " + Address(delivery)); else Meta(Line("Lieferland", i.DeliveryCountryCode));
-        Meta(Line("Kundennummer", i.CustomerNumber)); Meta(Line("Bestellnummer", i.OrderNumber)); Meta(Line("Käuferreferenz", i.BuyerReference)); Meta("Rechnungswährung: " + i.CurrencyCode);
-        string Money(decimal n) => n.ToString("N2", De) + " " + i.CurrencyCode;
+        Meta("Rechnungsdatum: " + Date(invoice.IssueDate));
+        if (invoice.SupplyDate is { } d) Meta("Leistungsdatum: " + Date(d));
+        if (invoice.SupplyPeriodFrom is { } pf && invoice.SupplyPeriodTo is { } pt) Meta("Leistungszeitraum: " + Date(pf) + " - " + Date(pt));
+        if (invoice.DeliveryAddress is { } delivery) Meta("Lieferadresse: " + Address(delivery)); else Meta(Line("Lieferland", invoice.DeliveryCountryCode));
+        Meta(Line("Kundennummer", invoice.CustomerNumber)); Meta(Line("Bestellnummer", invoice.OrderNumber)); Meta(Line("Käuferreferenz", invoice.BuyerReference)); Meta("Rechnungswährung: " + invoice.CurrencyCode);
+        string Money(decimal n) => n.ToString("N2", De) + " " + invoice.CurrencyCode;
         var columns = new[] { 7, 35, 13, 17, 10, 18 };
         var labels = new[] { "Pos.", "Leistung", "Menge", "Einzelpreis netto", "USt.", "Netto gesamt" };
         layout.Space(12);
         layout.EnsureSpace(layout.RowHeight(labels, columns, 8, true) + 24);
         void Header() => layout.Row(labels, columns, 8, true, Ink, White);
         Header();
-        for (var index = 0; index < i.Lines.Count; index++)
+        for (var index = 0; index < invoice.Lines.Count; index++)
         {
-            var line = i.Lines[index];
+            var line = invoice.Lines[index];
             var description = line.Description; if (line.DiscountNet > 0) description += "\n" + (string.IsNullOrWhiteSpace(line.DiscountDescription) ? "Rabatt" : line.DiscountDescription) + ": -" + Money(line.DiscountNet);
-            layout.Row(new[] { (line.Position > 0 ? line.Position : index + 1).ToString(De), description, Number(line.Quantity) + "\n" + line.Unit + " (" + line.UnitCode + ")", Number(line.UnitNetPrice) + " " + i.CurrencyCode, Number(i.TaxType == InvoiceTaxType.Standard ? line.VatRate : 0) + " %", Money(line.NetAmount) }, columns, 9, false, null, null, 2, true, Header);
+            layout.Row(new[] { (line.Position > 0 ? line.Position : index + 1).ToString(De), description, Number(line.Quantity) + "\n" + line.Unit + " (" + line.UnitCode + ")", Number(line.UnitNetPrice) + " " + invoice.CurrencyCode, Number(invoice.TaxType == InvoiceTaxType.Standard ? line.VatRate : 0) + " %", Money(line.NetAmount) }, columns, 9, false, null, null, 2, true, Header);
         }
         layout.Space(15);
         var totals = new List<(string[] Cells, bool Emphasis)>();
         void Amount(string label, decimal value, bool emphasis = false) => totals.Add((new[] { label, Money(value) }, emphasis));
-        Amount("Nettosumme", i.NetTotal);
-        foreach (var breakdown in i.GetVatBreakdown()) Amount("Umsatzsteuer " + Number(breakdown.VatRate) + " % auf " + Money(breakdown.NetAmount), breakdown.VatAmount);
-        Amount("Rechnungsbetrag brutto", i.GrossTotal, true);
-        if (i.PrepaymentTotal != 0) Amount("Bereits gezahlt", -i.PrepaymentTotal);
-        Amount("Offener Zahlbetrag", i.AmountDue, true);
+        Amount("Nettosumme", invoice.NetTotal);
+        foreach (var breakdown in invoice.GetVatBreakdown()) Amount("Umsatzsteuer " + Number(breakdown.VatRate) + " % auf " + Money(breakdown.NetAmount), breakdown.VatAmount);
+        Amount("Rechnungsbetrag brutto", invoice.GrossTotal, true);
+        if (invoice.PrepaymentTotal != 0) Amount("Bereits gezahlt", -invoice.PrepaymentTotal);
+        Amount("Offener Zahlbetrag", invoice.AmountDue, true);
         var totalColumns = new[] { 68, 32 };
         layout.EnsureSpace(totals.Sum(row => layout.RowHeight(row.Cells, totalColumns, row.Emphasis ? 12 : 10, row.Emphasis)));
         foreach (var (cells, emphasis) in totals) layout.Row(cells, totalColumns, emphasis ? 12 : 10, emphasis, emphasis ? Pale : null, null, 1);
         layout.Space(18);
-        if (i.DueDate is { } due) Meta("Fällig am: " + Date(due));
-        Meta(i.PaymentTermsText);
-        if (!string.IsNullOrWhiteSpace(i.Iban)) Meta("Zahlungsart: SEPA-Überweisung\nIBAN: " + i.Iban.Replace(" ", ""));
-        Meta(Line("Verwendungszweck", i.PaymentReference));
-        foreach (var note in i.Notes.Concat(i.GetLegalNotes())) Meta(note);
+        if (invoice.DueDate is { } due) Meta("Fällig am: " + Date(due));
+        Meta(invoice.PaymentTermsText);
+        if (!string.IsNullOrWhiteSpace(invoice.Iban)) Meta("Zahlungsart: SEPA-Überweisung\nIBAN: " + invoice.Iban.Replace(" ", ""));
+        Meta(Line("Verwendungszweck", invoice.PaymentReference));
+        foreach (var note in invoice.Notes.Concat(invoice.GetLegalNotes())) Meta(note);
         layout.Space(13); layout.Text("Elektronische Rechnung | Factur-X EN 16931", 8);
         layout.FinishPage();
     }
