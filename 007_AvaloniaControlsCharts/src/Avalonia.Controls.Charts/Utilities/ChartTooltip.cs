@@ -298,8 +298,8 @@ public class ChartTooltip : IDisposable
         }
         else
         {
-            ToolTip.SetTip(_chart, null);
             ClearTooltipChrome();
+            ToolTip.SetTip(_chart, null);
             string text = BuildTooltipText(hitRegion, series, indicator);
             ToolTip.SetTip(_chart, text);
         }
@@ -502,8 +502,8 @@ public class ChartTooltip : IDisposable
         _hoverTimer?.Stop();
         _lastHitRegion = null;
         ToolTip.SetIsOpen(_chart, false);
-        ToolTip.SetTip(_chart, null);
         ClearTooltipChrome();
+        ToolTip.SetTip(_chart, null);
         if (s_activeTooltip?.TryGetTarget(out var active) != true)
         {
             s_activeTooltip = null;
