@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Xml.Linq;
 using SepaMandate;
 
@@ -44,6 +45,9 @@ public class SepaTests
         Assert.Null(transaction.Element(Pain + "InstrId"));
         Assert.Null(transaction.Element(Pain + "EndToEndId"));
         Assert.Equal("2024-05-17", document.Descendants(Pain + "DtOfSgntr").Single().Value);
+        // The mandate stands inside DrctDbtTx.
+        Assert.Null(transaction.Element(Pain + "MndtRltdInf"));
+        Assert.Equal("M-1", transaction.Element(Pain + "DrctDbtTx")!.Element(Pain + "MndtRltdInf")!.Element(Pain + "MndtId")!.Value);
         Assert.Contains("AT611904300234573201", xml);
         Assert.Equal("Beitrag 2026", document.Descendants(Pain + "Ustrd").Single().Value);
     }
@@ -61,15 +65,36 @@ public class SepaTests
     }
 
     [Fact]
+    public void GenerateSepaDirectDebit_WritesGregorianDates_WhateverTheCulture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        try
+        {
+            var document = XDocument.Parse(SepaDirectDebitGenerator.GenerateSepaDirectDebit(Creditor(), new[] { Debit(1m, "M-1") }));
+
+            Assert.StartsWith(DateTime.UtcNow.ToString("yyyy-MM-ddT", CultureInfo.InvariantCulture), document.Descendants(Pain + "CreDtTm").Single().Value);
+            Assert.Equal(DateTime.Today.AddDays(5).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), document.Descendants(Pain + "ReqdColltnDt").Single().Value);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
     public void InvalidInput_ThrowsAndSetsLastError()
     {
         var wrongLength = Debit(1m, "M-1");
         wrongLength.DebtorIban = "DE0212030000000020205";
+        var wrongCheckDigits = Debit(1m, "M-1");
+        wrongCheckDigits.DebtorIban = "DE02120300000000202052";
         var foreignWithoutBic = Debit(1m, "M-2");
         foreignWithoutBic.DebtorIban = "AT611904300234573201";
         var cases = new (SepaCreditor Creditor, DirectDebitTransactionInput Debit, string Error)[]
         {
             (Creditor(), wrongLength, "ungültige IBAN des Schuldners"),
+            (Creditor(), wrongCheckDigits, "ungültige IBAN des Schuldners"),
             (Creditor(), foreignWithoutBic, "BIC ist für nicht-deutsche Konten Pflicht"),
             (Creditor(), Debit(1m, "M-3", days: -1), "Vergangenheit"),
             (Creditor(), Debit(1m, "M-4", sequence: "XXXX"), "ungültiger SequenceType"),

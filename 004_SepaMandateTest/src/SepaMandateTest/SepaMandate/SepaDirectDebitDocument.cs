@@ -26,7 +26,7 @@ public class GroupHeader
     public string MessageId { get; set; } = Guid.NewGuid().ToString();
 
     [XmlElement("CreDtTm")]
-    public string CreationDateTime { get; set; } = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+    public string CreationDateTime { get; set; } = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
 
     [XmlElement("NbOfTxs")]
     public int NumberOfTransactions { get; set; } = 1;

@@ -98,7 +98,7 @@ public static partial class SepaDirectDebitGenerator
                         LocalInstrument = new LocalInstrument { Code = "CORE" },
                         SequenceType = new SequenceType { Code = transactions[0].SequenceType }
                     },
-                    RequestedCollectionDate = collectionDate.ToString("yyyy-MM-dd"),
+                    RequestedCollectionDate = collectionDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                     Creditor = new PartyIdentification
                     {
                         Name = sepaCreditor.CreditorName,
@@ -134,7 +134,7 @@ public static partial class SepaDirectDebitGenerator
                         MandateRelatedInformation = new MandateRelatedInformation
                         {
                             MandateId = t.MandateReference,
-                            DateOfSignature = t.MandateSignatureDate.ToString("yyyy-MM-dd"),
+                            DateOfSignature = t.MandateSignatureDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                             AmendmentIndicator = false
                         },
                         Debtor = new PartyIdentification { Name = t.DebtorName },
@@ -242,7 +242,7 @@ public static partial class SepaDirectDebitGenerator
             {
                 try
                 {
-                    var dateText = group.CollectionDate.ToString("yyyy-MM-dd");
+                    var dateText = group.CollectionDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                     var fileName = $"DirectDebit_{dateText}_{group.SequenceType}.xml";
                     var filePath = Path.Combine(outputDirectory, fileName);
                     var xml = GenerateSepaDirectDebit(sepaCreditor, group.Transactions);
@@ -401,7 +401,19 @@ public static partial class SepaDirectDebitGenerator
             return false;
         }
 
-        return Iban().IsMatch(iban);
+        if (!Iban().IsMatch(iban))
+        {
+            return false;
+        }
+
+        // Prüfziffer (ISO 7064, Modulo 97): die ersten vier Zeichen ans Ende, Buchstaben als 10 bis 35.
+        var remainder = 0;
+        foreach (var c in iban[4..] + iban[..4])
+        {
+            remainder = char.IsDigit(c) ? (remainder * 10 + c - '0') % 97 : (remainder * 100 + c - 'A' + 10) % 97;
+        }
+
+        return remainder == 1;
     }
 
     private static bool IsValidBic(string bic)

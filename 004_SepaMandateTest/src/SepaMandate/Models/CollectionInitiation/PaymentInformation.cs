@@ -156,8 +156,8 @@ public class DirectDebitTransactionInformation
 	[XmlElement("DbtrAgt")]
 	public FinancialInstitution DebtorAgent { get; set; } = new();
 
-	[XmlElement("MndtRltdInf")]
-	public MandateRelatedInformation? MandateRelatedInformation { get; set; }
+	[XmlIgnore]
+	public MandateRelatedInformation? MandateRelatedInformation { get => DirectDebitTransaction?.MandateRelatedInformation; set => (DirectDebitTransaction ??= new()).MandateRelatedInformation = value; }
 
 	[XmlElement("CdtrAgt")]
 	public FinancialInstitution? CreditorAgent { get; set; }
@@ -196,7 +196,7 @@ public class MandateRelatedInformation
 	public string MandateId { get; set; } = string.Empty;
 
 	[XmlElement("DtOfSgntr")]
-	public string DateOfSignature { get; set; } = System.DateTime.UtcNow.ToString("yyyy-MM-dd");
+	public string DateOfSignature { get; set; } = System.DateTime.UtcNow.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
 
 	[XmlElement("AmdmntInd")]
 	public bool AmendmentIndicator { get; set; }
