@@ -42,6 +42,7 @@ public class SharedTests
         Assert.Equal(
             Path.Combine(BackupFolderPermissions.GetDefaultBackupRoot(), "Tourist_Datensicherung"),
             BackupFolderPermissions.GetBackupDirectory(" "));
+        Assert.True(Path.IsPathFullyQualified(BackupFolderPermissions.GetBackupDirectory(" ")));
     }
 
     [Fact]

@@ -9,7 +9,8 @@ public static class BackupFolderPermissions {
         var system_directory = Environment.GetFolderPath(
             Environment.SpecialFolder.System);
 
-        return Path.GetPathRoot(system_directory) ?? "";
+        // Ohne Systemordner (Linux, macOS) ist das Stammverzeichnis die Wurzel.
+        return Path.GetPathRoot(system_directory) ?? "/";
     }
 
     public static string GetBackupDirectory(string configuredRoot) {
