@@ -55,9 +55,11 @@ public class RestoreWorker
                 Message = $"Wiederherstellung fehlgeschlagen: {ex.Message}"
             });
         }
-
-        // Die Verbindung erst schließen, wenn die Wiederherstellung nicht mehr läuft.
-        await Task.WhenAny(restoreTask);
-        db.CloseConnection();
+        finally
+        {
+            // Die Verbindung erst schließen, wenn die Wiederherstellung nicht mehr läuft.
+            await Task.WhenAny(restoreTask);
+            db.CloseConnection();
+        }
     }
 }
