@@ -118,6 +118,8 @@ public partial class Settings : Window
         {
             if (string.IsNullOrEmpty(tb.Text))
             {
+                AppServices.Ini?.Write("Backup", "UNC_Password", "");
+                AppServices.Ini?.Save();
                 return;
             }
 

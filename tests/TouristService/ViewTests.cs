@@ -103,6 +103,8 @@ public class ViewTests
             Assert.Equal(("", ""), (saved.Read("Backup", "Laufwerk2"), saved.Read("Backup", "Laufwerk3")));
             Assert.NotEqual("neu", saved.Read("Backup", "UNC_Password"));
             Assert.Equal("neu", AppHelpers.UnCrypt(saved.Read("Backup", "UNC_Password")));
+            dialog.FindControl<TextBox>("UncPassword")!.Text = "";
+            Assert.Equal("", TouristEnv.Saved().Read("Backup", "UNC_Password"));
             dialog.Close();
         });
     }
