@@ -104,6 +104,7 @@ public class ViewTests
             Assert.NotEqual("neu", saved.Read("Backup", "UNC_Password"));
             Assert.Equal("neu", AppHelpers.UnCrypt(saved.Read("Backup", "UNC_Password")));
             dialog.FindControl<TextBox>("UncPassword")!.Text = "";
+            Dispatcher.UIThread.RunJobs();
             Assert.Equal("", TouristEnv.Saved().Read("Backup", "UNC_Password"));
             dialog.Close();
         });
